@@ -1,0 +1,39 @@
+ using System;
+using System.Globalization;
+using System.Windows.Data;
+
+namespace Brimeto.XYT
+{
+	#region comparison
+	/// <summary>
+	/// Returns true when the first two bound values are equal by object.Equals. It needs at least
+	/// two values, otherwise indexing throws.
+	/// </summary>
+	public class EqualityConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            return object.Equals(values[0], values[1]);
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    public class ComparisonConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            value?.Equals(parameter);//If value is a match to param it will return True, otherwise False (null when value is null)
+
+        /// <summary>
+        /// Only a true value writes the parameter back. Unchecking does nothing, which lets a group
+        /// of radio buttons bound to one enum property work.
+        /// </summary>
+        public object ConvertBack( object value, Type targetType, object parameter, CultureInfo culture ) =>
+            value != null && value.Equals( true ) ? parameter : Binding.DoNothing;//If value is true it will return param, otherwise do nothing method
+    }
+    #endregion
+
+}
