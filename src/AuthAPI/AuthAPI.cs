@@ -29,6 +29,13 @@ namespace Brimeto.AuthAPI
         Trial,
         Undetermined
     }
+    public static class LeaseStateExtensions
+    {
+        /// <summary>
+        /// Only a verified licence or trial lets an app be used.
+        /// </summary>
+        public static bool MayUse(this LeaseState state) => state == LeaseState.Licensed || state == LeaseState.Trial;
+    }
     public class LeaseManager : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
@@ -41,7 +48,7 @@ namespace Brimeto.AuthAPI
         public string Version { get; private set; }
         public LeaseState LeaseState { get; private set; }
         public bool LicenseChecked { get; protected set; } = false;
-        public NORRALINApplication Application { get; internal set; }
+        public CMLApplication Application { get; internal set; }
 
         public AppHelpEntry ActiveAppHelp { get; set; }
         public ObservableCollection<AppHelpEntry> MutableAppHelpEntries { get; private set; } = new ObservableCollection<AppHelpEntry>();
@@ -430,7 +437,7 @@ namespace Brimeto.AuthAPI
         #endregion
     }
 
-    public class NORRALINDialogHost
+    public class CMLDialogHost
     {
         internal DialogHost DialogHost { get; set; }
 

@@ -127,7 +127,7 @@ namespace Brimeto.AuthAPI.View
 	}
 	public enum ReportFlowState
 	{
-		Step1Email,
+		Step1GetEmail,
 		Step2Message,
 		Step3ThankYou,
 		Processing,

@@ -1,4 +1,4 @@
-using Brimeto.UI;
+using GARVANEX;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PropertyChanged;
@@ -366,7 +366,7 @@ namespace Brimeto.AuthAPI
 			{
 				int days = DaysLeft;
 				if (days < 0)
-					return View.Texts.LicenseStateTrialToolTipExpired;
+					return string.Format(View.Texts.LicenseStateTrialToolTipExpired, MayUseEnd?.ToString("yyyy-MM-dd"));
 				else if (days == 0)
 					return View.Texts.LicenseStateTrialToolTipToday;
 				else if (days == 1)

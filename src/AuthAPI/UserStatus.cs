@@ -226,6 +226,7 @@ namespace Brimeto.AuthAPI
 
 						var lm = LeaseManagerFromUUID(uuid, app.Name, true);
 						lm.Application = app;
+						app.InstallInformation.Reload();
 					} catch {
 					}
 				}

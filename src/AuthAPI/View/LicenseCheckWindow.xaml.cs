@@ -7,7 +7,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
-using ObveVia.CheckLicense;
 using MaterialDesignExtensions.Controls;
 
 namespace Brimeto.AuthAPI.View
@@ -18,7 +17,7 @@ namespace Brimeto.AuthAPI.View
         public bool ContinueExecution { get; set; } = false;
         public LicenseCheckWindow()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
             InitializeComponent();
         }
         public virtual bool IsModal => true;
@@ -67,7 +66,7 @@ namespace Brimeto.AuthAPI.View
             if (!Dispatcher.CheckAccess()) { Dispatcher.Invoke(() => AppInfo_PropertyChanged(sender, e)); return; }
             var appInfo = getAppInfo();
             // Changes to other properties, or a check that denies use, leave the window open.
-            if (appInfo != null && e.PropertyName == nameof(LeaseManager.LicenseChecked) && appInfo.LeaseState.MayUse)
+            if (appInfo != null && e.PropertyName == nameof(LeaseManager.LicenseChecked) && appInfo.LeaseState.MayUse())
             {
                 ContinueExecution = true; //THIS IS CRITICAL: Otherwise the application closes!! Hence we have to chicken-and-egg this thing
                 this.Close();

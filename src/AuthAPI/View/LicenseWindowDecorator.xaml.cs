@@ -17,7 +17,7 @@ namespace Brimeto.AuthAPI.View
     {
         public LicenseWindowDecorator()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
 
             var decoratorTextStyle = new Style(typeof(Panel));
             decoratorTextStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));

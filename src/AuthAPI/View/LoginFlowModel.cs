@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Brimeto.AuthAPI.UserStatus;
 using Brimeto.AuthAPI.View;
 using Microsoft.Win32;
 using Newtonsoft.Json;

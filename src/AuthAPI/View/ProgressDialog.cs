@@ -17,7 +17,7 @@ namespace Brimeto.AuthAPI.View
     {
         public ProgressDialog()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
             InitializeComponent();
             DataContext = new ProgressModel();
         }

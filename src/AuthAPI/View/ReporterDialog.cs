@@ -10,8 +10,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Brimeto.AuthAPI.View.Properties;
-using CMLocalization;
 
 namespace Brimeto.AuthAPI.View
 {
@@ -25,7 +23,7 @@ namespace Brimeto.AuthAPI.View
 
         public ReporterDialog()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
 
             var decoratorTextStyle = new Style(typeof(StackPanel));
             decoratorTextStyle.Setters.Add(new Setter(HorizontalAlignmentProperty, HorizontalAlignment.Center));

@@ -18,7 +18,7 @@ namespace Brimeto.AuthAPI.View
     {
         public TrialFlowDialog()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
             // Panels start collapsed, and the trigger below makes a panel visible only when the
             // match holds, so if no Tag equals Status nothing is shown.
             var sp = new Style(typeof(StackPanel));
@@ -51,7 +51,7 @@ namespace Brimeto.AuthAPI.View
             Resources.Add("LoginFlowStateStyle", sp);
             // Every instance shares the static TrialFlowModel.Model, so one Status change drives
             // every dialog built this way.
-            DataContext = Model.TrialFlowModel.Model;
+            DataContext = TrialFlowModel.Model;
             InitializeComponent();
         }
     }

@@ -14,7 +14,7 @@ namespace Brimeto.AuthAPI.View
     {
         public TrialFlowNotAvailable()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
             InitializeComponent();
         }
     }

@@ -14,7 +14,7 @@ namespace Brimeto.AuthAPI.View
     {
         public UserLoginWidget()
         {
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
             InitializeComponent();
         }
     }

@@ -14,7 +14,7 @@ namespace Brimeto.AuthAPI.View
     {
         public UserStatusWindowDecorator()
         {
-            NORRALINResources.AddResourceDictionaries(Resources, new string[] { "/View/WPFConverters.xaml", "/View/BrimetoThemeColours.xaml", "/View/BrimetoThemeStyles.xaml" });
+            CMLResources.AddResourceDictionaries(Resources, new string[] { "View/WPFConverters.xaml", "View/BrimetoThemeColours.xaml", "View/BrimetoThemeStyles.xaml" });
             InitializeComponent();
 
         }

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Brimeto.AuthAPI.UserStatus;
 using PropertyChanged;
 using GARVANEX;
 
