@@ -1188,7 +1188,7 @@ namespace Brimeto.XYT
                 var brCandidates = brs.ToList();
                 if (considerNames) brCandidates = brCandidates.Where(br => br.Name == li.BlockName).ToList();
                 return brCandidates.Count > 0
-                    ? brCandidates.MinBy(br => br.Position.DistanceTo(li.Point))
+                    ? brCandidates.MinBy(br => br.Position.DistanceTo(li.Point)).First()
                     : null;
             };
 
@@ -1197,7 +1197,7 @@ namespace Brimeto.XYT
                 var liCandidates = lineInfos.ToList();
                 if (considerNames) liCandidates = liCandidates.Where(li => li.BlockName == br.Name).ToList();
                 return liCandidates.Count > 0
-                    ? liCandidates.MinBy(li => li.Point.DistanceTo(br.Position))
+                    ? liCandidates.MinBy(li => li.Point.DistanceTo(br.Position)).First()
                     : null;
             };
 
@@ -1335,7 +1335,7 @@ namespace Brimeto.XYT
             foreach (var point in twoDimensionalPointsOfLines2d)
             {
                 var pointLine3d = lines3d.Select(l => l.GetClosestPointTo(point, false));
-                var nearestPoint = pointLine3d.MinBy(p => p.DistanceTo(point));
+                var nearestPoint = pointLine3d.MinBy(p => p.DistanceTo(point)).First();
                 allPointsOfLines3d.Add(new PointBlockLink
                 {
                     BlockId = ObjectId.Null,
@@ -2235,8 +2235,6 @@ namespace Brimeto.XYT
                 var ent = (Entity) sender;
                 using (var acTrans = ent.Database.TransactionManager.StartTransaction())
                 {
-                    // Texts carry a table handle, but GetTableFromEntity reads handles only for
-                    // lines and block references, so for a text this returns null.
                     var tb = GetTableFromEntity(acTrans, ent);
 
                     if (tb != null)
@@ -2860,8 +2858,9 @@ namespace Brimeto.XYT
             Table tb = null;
             ResultBufferManager rbConfigData = null;
 
-            // Only lines and block references are looked up; any other entity returns null.
-            if (ent is Line)
+            // Lines and label texts carry the table handle as entity data, block references as
+            // block data; any other entity returns null.
+            if (ent is Line || ent is DBText)
             {
                 if (!AT.GetXRecordAt(acTrans, ent.Id, KeywordEntityData, out rbConfigData))
                     return null;
@@ -2919,7 +2918,7 @@ namespace Brimeto.XYT
             var pts = new Point3dCollection();
             ray.IntersectWith(curve, Intersect.OnBothOperands, pts, IntPtr.Zero, IntPtr.Zero);
             if (pts.Count > 0)
-                line.EndPoint = pts.Cast<Point3d>().MinBy(p => p.DistanceTo(line.StartPoint));
+                line.EndPoint = pts.Cast<Point3d>().MinBy(p => p.DistanceTo(line.StartPoint)).First();
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Brimeto.XYT
         {
             // Runs before InitializeComponent so the resources it adds are in place when the XAML
             // loads.
-            NORRALINResources.InitialiseResources(Resources);
+            CMLResources.InitialiseResources(Resources);
             InitializeComponent();
         }
 

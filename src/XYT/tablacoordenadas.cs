@@ -95,7 +95,7 @@ namespace Brimeto.XYT
             acApp.Idle -= OnIdle;
             BrimetoCADRibbon.Initialise();
             RibbonPanel modifyPanel = BrimetoCADRibbon.GetOrCreatePanel(LocalisedTexts.ModifyPanelTitle);
-            BrimetoCADRibbon.GetOrCreateButton(modifyPanel, new XYTCommandHandler());
+            BrimetoCADRibbon.GetOrCreateButton(modifyPanel, new XYTCommandHandler(), update: true);
             BrimetoCADRibbon.StartupIfMatching("XYT");
         }
 
