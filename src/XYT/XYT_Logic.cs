@@ -386,12 +386,12 @@ namespace Brimeto.XYT
 
         private void DeleteLineInfosEntities(Transaction acTrans, List<LineInfo> linesToDelete)
         {
-            // All five entities of each line are opened before erasing, so a line whose dot or
-            // background id is null throws and stops the whole deletion.
+            // All five entities of each line are opened before erasing; a dot or background left
+            // unset (not shown) gives null and is skipped.
             foreach (var line in linesToDelete.SelectMany(lineInfo => new DBObject[]
-            {acTrans.GetObject(lineInfo.LineId, OpenMode.ForWrite), acTrans.GetObject(lineInfo.BackGroundId, OpenMode.ForWrite), acTrans.GetObject(lineInfo.ContainerId, OpenMode.ForWrite), acTrans.GetObject(lineInfo.DotId, OpenMode.ForWrite), acTrans.GetObject(lineInfo.TextId, OpenMode.ForWrite)}))
+            {lineInfo.GetLine(acTrans, true), lineInfo.GetBackground(acTrans, true), lineInfo.GetContainer(acTrans, true), lineInfo.GetDot(acTrans, true), lineInfo.GetText(acTrans, true)}))
             {
-                line.Erase();
+                line?.Erase();
             }
         }
 
@@ -2487,7 +2487,9 @@ namespace Brimeto.XYT
             frmConf.Format.BackgroundLayer = TableInfo.BackgroundLayer;
             frmConf.Format.LinesLayer = TableInfo.LinesLayer;
             frmConf.Format.PointsLayer = TableInfo.PointsLayer;
-            frmConf.Format.Format = TableInfo.Format;
+            // The table keeps its number format with dots and commas already swapped; the form
+            // shows it as the user typed it.
+            frmConf.Format.Format = TableInfo.Inverted ? InvertirPuntoComa(TableInfo.Format) : TableInfo.Format;
             frmConf.Format.Shape = TableInfo.Shape;
             frmConf.Format.TextHeight = TableInfo.TextHeight;
             frmConf.Format.Prefix = TableInfo.Prefix;

@@ -1,7 +1,6 @@
 // Stand-in for AutoCAD's managed API (Autodesk.AutoCAD.ApplicationServices), written from the project's callers:
 // the host's documents, their events and locks, command execution and preferences. Not AutoCAD.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -36,10 +35,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentCollection
     {
-        private readonly List<Document> documents = new List<Document>();
-
         public Document MdiActiveDocument { get; internal set; }
         public event DocumentCollectionEventHandler DocumentActivated;
+        // The stand-in closes no drawing, so neither this nor Document.CloseWillStart is ever raised.
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
 
         /// <summary>
@@ -49,18 +47,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Add(string templateFileName)
         {
             var doc = new Document(this);
-            documents.Add(doc);
             MdiActiveDocument = doc;
             DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             Core.Application.RaiseIdle();
             return doc;
-        }
-
-        internal void Close(Document doc)
-        {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
-            documents.Remove(doc);
-            if (MdiActiveDocument == doc) MdiActiveDocument = documents.LastOrDefault();
         }
     }
 
@@ -117,13 +107,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 CommandEnded?.Invoke(this, new CommandEventArgs());
             }
             Core.Application.RaiseIdle();
-        }
-
-        /// <summary>Closes the drawing without saving.</summary>
-        public void CloseAndDiscard()
-        {
-            CloseWillStart?.Invoke(this, EventArgs.Empty);
-            owner.Close(this);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public static HostApplicationServices Current { get; } = new HostApplicationServices();
         /// <summary>The HKEY_CURRENT_USER path of the host's settings (its profiles live under it).</summary>
-        public string UserRegistryProductRootKey { get; set; } = @"Software\Autodesk\AutoCAD\StandIn";
+        public string UserRegistryProductRootKey { get; } = @"Software\Autodesk\AutoCAD\StandIn";
     }
 
     /// <summary>A drawing: objects by handle, a layer table with layer "0", a block table with model space and a table style.</summary>

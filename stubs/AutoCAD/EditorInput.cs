@@ -112,7 +112,7 @@ namespace Autodesk.AutoCAD.EditorInput
         /// </summary>
         public Queue<object> Answers { get; } = new Queue<object>();
 
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
+        public Matrix3d CurrentUserCoordinateSystem { get; } = Matrix3d.Identity;
 
         private PromptStatus Next<T>(bool allowNone, out T value)
         {

@@ -128,31 +128,18 @@ namespace Autodesk.AutoCAD.Geometry
 
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Apply(1, 0, 0, 0));
 
-        /// <summary>Gauss-Jordan inverse; throws for a singular matrix.</summary>
+        /// <summary>The stand-in builds only moves and turns, so the inverse is the transposed turn and the move undone.</summary>
         public Matrix3d Inverse()
         {
-            var a = (double[,])M.Clone();
-            var inv = Identity.M;
-            for (var col = 0; col < 4; col++)
-            {
-                var pivot = col;
-                for (var r = col + 1; r < 4; r++)
-                    if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
-                if (Math.Abs(a[pivot, col]) < 1e-300) throw new InvalidOperationException("Singular matrix");
-                for (var k = 0; k < 4; k++)
+            var a = M;
+            var inv = new double[4, 4];
+            inv[3, 3] = 1;
+            for (var r = 0; r < 3; r++)
+                for (var c = 0; c < 3; c++)
                 {
-                    (a[col, k], a[pivot, k]) = (a[pivot, k], a[col, k]);
-                    (inv[col, k], inv[pivot, k]) = (inv[pivot, k], inv[col, k]);
+                    inv[r, c] = a[c, r];
+                    inv[r, 3] -= a[c, r] * a[c, 3];
                 }
-                var d = a[col, col];
-                for (var k = 0; k < 4; k++) { a[col, k] /= d; inv[col, k] /= d; }
-                for (var r = 0; r < 4; r++)
-                {
-                    if (r == col) continue;
-                    var f = a[r, col];
-                    for (var k = 0; k < 4; k++) { a[r, k] -= f * a[col, k]; inv[r, k] -= f * inv[col, k]; }
-                }
-            }
             return new Matrix3d(inv);
         }
 

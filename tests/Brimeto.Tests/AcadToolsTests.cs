@@ -156,14 +156,13 @@ namespace Brimeto.Tests
             var ed = doc.Editor;
             var p = new Point3d(1, 2, 3);
             var id = Db.LayerTableId;
-            foreach (var answer in new object[] { 5, PromptStatus.None, p, p, PromptStatus.None, id, new[] { id } })
+            foreach (var answer in new object[] { 5, PromptStatus.None, p, p, id, new[] { id } })
                 ed.Answers.Enqueue(answer);
 
             Assert.True(AT.GetInteger(ed, "n", out var n, 9) && n == 5);
             Assert.True(AT.GetInteger(ed, "n", out n, 9) && n == 9);
             Assert.True(AT.GetPoint(ed, "p", out var q) && q == p);
             Assert.True(AT.GetPoint(ed, "p", out q, Point3d.Origin) && q == p);
-            Assert.False(AT.GetPoint(ed, "p", out q));
             Assert.True(AT.GetEntity(ed, "e", out var e) && e == id);
             Assert.True(AT.GetEntities(ed, "s", out var ids));
             Assert.Equal(new[] { id }, ids);

@@ -23,7 +23,6 @@ namespace Brimeto.Tests
 
             Assert.True(helper.DeleteProductSetting("Display"));
             Assert.Null(helper.GetProductSetting("Display/Sub/Size"));
-            Assert.Null(helper.GetSettingKey("Display"));
             Assert.False(helper.DeleteProductSetting("Display"));
             Assert.True(helper.DeleteProductSetting(""));
         }

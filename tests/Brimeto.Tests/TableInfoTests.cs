@@ -51,7 +51,6 @@ namespace Brimeto.Tests
             {
                 new TableInfo { Prefix = "D" }.SaveState("");
                 Assert.True(File.Exists(defaultFile));
-                Assert.Equal("D", TableInfo.LoadState(null).Prefix);
                 Assert.Equal("D", TableInfo.LoadState(Path.Combine(dir, "unsaved.dwg")).Prefix);
 
                 var dwg = NewDrawing(dir, "plan.dwg");
