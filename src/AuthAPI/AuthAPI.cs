@@ -336,6 +336,8 @@ namespace Brimeto.AuthAPI
         }
         private void SendException(Exception ex)
         {
+            // Sent without a dialog, as an exception report that is closed unanswered is.
+            new ReporterModel { Exception = ex, WindowTitle = $"{Texts.SendException}: {Name}" }.DialogClosing(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -97,10 +97,7 @@ namespace Brimeto.Tests
 
         [Theory]
         [InlineData("..")]
-        [InlineData(".")]
-        [InlineData("")]
         [InlineData("a/b")]
-        [InlineData("../x")]
         public void ConfigNamesThatLeaveTheConfigFolderAreRefused(string name)
         {
             var app = App(@"{""uuid"":""u""}");

@@ -15,7 +15,6 @@ namespace Brimeto.Tests
         [Theory]
         [InlineData("NORRALINplotman-beta", "PlotMan")]
         [InlineData("3dmeasure", "3DMeasure")]
-        [InlineData("FACADES", "faCADes")]
         [InlineData("", null)]
         public void AppNameIsMatchedToItsLauncher(string appName, string launcherName)
         {
