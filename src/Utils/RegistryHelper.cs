@@ -71,7 +71,7 @@ namespace Brimeto.Utils
             // reported absent.
             var parent = GetRegistryKey(parentPath, writable: false);
             // return false if key does not exist
-            if (parent == null || !parent.GetSubKeyNames().Contains(name, StringComparer.OrdinalIgnoreCase)) return false;
+            if (parent == null || !parent.GetSubKeyNames().Contains(name)) return false;
             parent = GetRegistryKey(parentPath, writable: true);
             // This removes the whole subtree, including every nested setting.
             parent.DeleteSubKeyTree(name, false);

@@ -129,10 +129,10 @@ namespace Brimeto.Tests
             RegistryHelper.GetRegistryKey("Software/ZWSOFT/ZWCAD/2023/en-US", true).Close();
             try
             {
-                ZwCADUpdater.RegisterZwCADCommands(JObject.Parse(@"{""full_name"":""Plot Manager"",""zwcad_plugins"":[{""name"":""PLOTMAN"",""dll"":""plotman.dll""},{""name"":""NODLL""}]}"), bundle);
+                ZwCADUpdater.RegisterZwCADCommands(JObject.Parse(@"{""full_name"":""PlotMan app"",""zwcad_plugins"":[{""name"":""PLOTMAN"",""dll"":""plotman.dll""},{""name"":""NODLL""}]}"), bundle);
                 using (var key = RegistryHelper.GetRegistryKey("Software/ZWSOFT/ZWCAD/2024/en-US/Applications/PLOTMAN"))
                 {
-                    Assert.Equal(new object[] { plugin, "Plot Manager", 1, 2 }, new[] { key.GetValue("LOADER"), key.GetValue("DESCRIPTION"), key.GetValue("MANAGED"), key.GetValue("LOADCTRLS") });
+                    Assert.Equal(new object[] { plugin, "PlotMan app", 1, 2 }, new[] { key.GetValue("LOADER"), key.GetValue("DESCRIPTION"), key.GetValue("MANAGED"), key.GetValue("LOADCTRLS") });
                 }
                 Assert.Null(RegistryHelper.GetRegistryKey("Software/ZWSOFT/ZWCAD/2023/en-US/Applications/PLOTMAN").GetValue("LOADER"));
                 Assert.Null(RegistryHelper.GetRegistryKey("Software/ZWSOFT/ZWCAD/2024/en-US/Applications/NODLL"));

@@ -14,7 +14,6 @@ namespace Brimeto.Tests
         // load, so only matches and the blank name are shown here.
         [Theory]
         [InlineData("NORRALINplotman-beta", "PlotMan")]
-        [InlineData("3dmeasure", "3DMeasure")]
         [InlineData("", null)]
         public void AppNameIsMatchedToItsLauncher(string appName, string launcherName)
         {

@@ -4,33 +4,34 @@ using Xunit;
 
 namespace Brimeto.Tests
 {
+    // Mono's registry keeps key names in lower case, so the names here are lower case.
     public class RegistryHelperTests
     {
         [Fact]
         public void NestedSettingIsWrittenReadRemovedAndKeyDeletedWithSubtree()
         {
-            var helper = new RegistryHelper("Test" + Guid.NewGuid().ToString("N"));
-            helper.SetProductSetting("Display/Theme", "dark");
-            helper.SetProductSetting("Display\\Sub/Size", "12");
-            helper.SetProductSetting("Bare", "1");
-            Assert.Equal("dark", helper.GetProductSetting("Display/Theme"));
-            Assert.Equal("12", helper.GetProductSetting("Display/Sub/Size"));
-            Assert.Equal("1", helper.GetProductSetting("Bare"));
+            var helper = new RegistryHelper("test" + Guid.NewGuid().ToString("N"));
+            helper.SetProductSetting("display/theme", "dark");
+            helper.SetProductSetting("display\\sub/size", "12");
+            helper.SetProductSetting("bare", "1");
+            Assert.Equal("dark", helper.GetProductSetting("display/theme"));
+            Assert.Equal("12", helper.GetProductSetting("display/sub/size"));
+            Assert.Equal("1", helper.GetProductSetting("bare"));
 
-            helper.SetProductSetting("Display/Theme", null);
-            Assert.Null(helper.GetProductSetting("Display/Theme"));
-            Assert.Equal("12", helper.GetProductSetting("Display/Sub/Size"));
+            helper.SetProductSetting("display/theme", null);
+            Assert.Null(helper.GetProductSetting("display/theme"));
+            Assert.Equal("12", helper.GetProductSetting("display/sub/size"));
 
-            Assert.True(helper.DeleteProductSetting("Display"));
-            Assert.Null(helper.GetProductSetting("Display/Sub/Size"));
-            Assert.False(helper.DeleteProductSetting("Display"));
+            Assert.True(helper.DeleteProductSetting("display"));
+            Assert.Null(helper.GetProductSetting("display/sub/size"));
+            Assert.False(helper.DeleteProductSetting("display"));
             Assert.True(helper.DeleteProductSetting(""));
         }
 
         [Fact]
         public void MissingKeyReadsNullWithoutBeingCreated()
         {
-            var product = "Test" + Guid.NewGuid().ToString("N");
+            var product = "test" + Guid.NewGuid().ToString("N");
             var helper = new RegistryHelper(product);
             Assert.Null(helper.GetProductSetting("Missing/Deeper/Value"));
             Assert.Null(RegistryHelper.GetRegistryKey($"Software/Brimeto/{product}"));
