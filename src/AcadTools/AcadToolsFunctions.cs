@@ -349,8 +349,8 @@ namespace AcadTools
             return entity;
         }
         /// <summary>
-        /// Throws if the handle does not exist in acDb; the false argument means erased objects are
-        /// not looked up.
+        /// Throws if the handle does not exist in acDb; the id of an erased object is returned, with
+        /// IsErased set.
         /// </summary>
         public static ObjectId GetIdFromHandle(Database acDb, Handle handle)
         {

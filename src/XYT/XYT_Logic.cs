@@ -545,6 +545,7 @@ namespace Brimeto.XYT
                 if (result)
                 {
                     var tuplesList = new List<Tuple<int, List<LineInfo>>>();
+                    var sourceTables = new List<Table>();
                     foreach (var tableId in selectedTablesIds)
                         if (IsValidTable(acTrans, tableId))
                         {
@@ -554,7 +555,7 @@ namespace Brimeto.XYT
                             // Empty tables are left in place and not merged.
                             if (TableInfo.Lines.Count > 0)
                             {
-                                tb.Erase();
+                                sourceTables.Add(tb);
                                 var tuple = Tuple.Create(TableInfo.Lines[0].Number, TableInfo.Lines);
                                 tuplesList.Add(tuple);
                             }
@@ -572,7 +573,11 @@ namespace Brimeto.XYT
                     CopyFormat(acTrans, acEditor.Document.Database, Format);
                     RenumberDuplicateNumbers();
                     if (GetTableInsertionPoint(acEditor))
+                    {
+                        // The source tables are erased only once the new table's point is given.
+                        sourceTables.ForEach(t => t.Erase());
                         GenerateTable(acTrans, acEditor.Document.Database);
+                    }
                 }
             }
             catch
@@ -1318,8 +1323,8 @@ namespace Brimeto.XYT
         /// <returns></returns>
         private List<PointBlockLink> GetPoints3DToNumber(List<Curve> lines3d, List<Polyline> lines2d)
         {
-            // All vertices of the 2D polylines are gathered; each one is then replaced by the
-            // nearest point on any of the 3D curves, which brings in the Z values.
+            // All vertices of the 2D polylines are gathered; each one keeps its X and Y and takes
+            // its Z from the 3D curve nearest in plan, at the point seen along the Z axis.
             var twoDimensionalPointsOfLines2d = new List<Point3d>();
             foreach (var polyline in lines2d)
             {
@@ -1334,13 +1339,13 @@ namespace Brimeto.XYT
             var allPointsOfLines3d = new List<PointBlockLink>();
             foreach (var point in twoDimensionalPointsOfLines2d)
             {
-                var pointLine3d = lines3d.Select(l => l.GetClosestPointTo(point, false));
-                var nearestPoint = pointLine3d.MinBy(p => p.DistanceTo(point)).First();
+                var pointLine3d = lines3d.Select(l => l.GetClosestPointTo(point, Vector3d.ZAxis, false));
+                var nearestPoint = pointLine3d.MinBy(p => new Point3d(p.X, p.Y, point.Z).DistanceTo(point)).First();
                 allPointsOfLines3d.Add(new PointBlockLink
                 {
                     BlockId = ObjectId.Null,
                     BlockName = "",
-                    Point = nearestPoint
+                    Point = new Point3d(point.X, point.Y, nearestPoint.Z)
                 });
             }
 
@@ -2496,6 +2501,7 @@ namespace Brimeto.XYT
             frmConf.Format.ShowDots = TableInfo.ShowDots;
             frmConf.Format.AvoidOverlaping = TableInfo.AvoidOverlaping;
             frmConf.Format.ShowColumnType = TableInfo.ShowColumnType;
+            frmConf.Format.Dimension = TableInfo.Dimension;
             frmConf.Format.ShowBackground = TableInfo.ShowBackground;
             frmConf.Format.BackgroundColor = TableInfo.BackgroundColor;
             frmConf.Format.Sufix = TableInfo.Sufix;

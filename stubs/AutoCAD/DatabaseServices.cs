@@ -121,10 +121,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
         public event ObjectEventHandler ObjectModified;
 
-        /// <summary>The stand-in never creates ids: a handle that is unknown or erased throws.</summary>
+        /// <summary>
+        /// The stand-in never creates ids: an unknown handle throws. An erased object's id is returned (IsErased is
+        /// true), as AutoCAD does until the drawing is saved.
+        /// </summary>
         public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier)
         {
-            if (byHandle.TryGetValue(objHandle.Value, out var o) && !o.IsErased) return o.Id;
+            if (byHandle.TryGetValue(objHandle.Value, out var o)) return o.Id;
             throw new ArgumentException("Unknown handle " + objHandle.Value.ToString("X"));
         }
 

@@ -51,12 +51,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d StartPoint => Path()[0];
 
-        public Point3d GetClosestPointTo(Point3d givenPoint, bool extend) => Closest(givenPoint, out _);
+        public Point3d GetClosestPointTo(Point3d givenPoint, bool extend) => Closest(givenPoint, null, out _);
+
+        /// <summary>The path point nearest to givenPoint when both are seen along direction (projected on its plane).</summary>
+        public Point3d GetClosestPointTo(Point3d givenPoint, Vector3d direction, bool extend) => Closest(givenPoint, direction, out _);
 
         /// <summary>The length of the path up to the path point nearest to point.</summary>
         public double GetDistAtPoint(Point3d point)
         {
-            Closest(point, out var dist);
+            Closest(point, null, out var dist);
             return dist;
         }
 
@@ -70,8 +73,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         points.Add(hit);
         }
 
-        private Point3d Closest(Point3d p, out double dist)
+        private Point3d Closest(Point3d p, Vector3d? direction, out double dist)
         {
+            Vector3d Seen(Vector3d v) => direction is Vector3d d ? v.ProjectTo(d, d) : v;
             var path = Path();
             var best = path[0];
             double bestGap = double.MaxValue, run = 0;
@@ -79,12 +83,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (var i = 0; i + 1 < path.Count; i++)
             {
                 var seg = path[i + 1] - path[i];
-                var len2 = seg.DotProduct(seg);
-                var t = len2 == 0 ? 0 : Math.Max(0, Math.Min(1, (p - path[i]).DotProduct(seg) / len2));
+                var seen = Seen(seg);
+                var len2 = seen.DotProduct(seen);
+                var t = len2 == 0 ? 0 : Math.Max(0, Math.Min(1, Seen(p - path[i]).DotProduct(seen) / len2));
                 var q = path[i] + seg.MultiplyBy(t);
-                if (q.DistanceTo(p) < bestGap)
+                if (Seen(p - q).Length < bestGap)
                 {
-                    bestGap = q.DistanceTo(p);
+                    bestGap = Seen(p - q).Length;
                     best = q;
                     dist = run + seg.Length * t;
                 }

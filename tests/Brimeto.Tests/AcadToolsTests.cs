@@ -146,7 +146,7 @@ namespace Brimeto.Tests
                 Assert.Same(circle, AT.GetEntityFromHandle(tr, Db, handle, true));
                 Assert.Null(AT.GetEntityFromHandle(tr, Db, tr.GetObject(Db.LayerTableId, OpenMode.ForRead).Handle));
                 circle.Erase();
-                Assert.ThrowsAny<Exception>(() => AT.GetIdFromHandle(Db, handle));
+                Assert.True(AT.GetIdFromHandle(Db, handle).IsErased);
             }
         }
 
