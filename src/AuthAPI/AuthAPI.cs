@@ -336,7 +336,7 @@ namespace Brimeto.AuthAPI
         }
         private void SendException(Exception ex)
         {
-            // Sent without a dialog, as an exception report that is closed unanswered is.
+            // Sent without a dialog, the same way as an exception report whose dialog is closed unanswered.
             new ReporterModel { Exception = ex, WindowTitle = $"{Texts.SendException}: {Name}" }.DialogClosing(this, EventArgs.Empty);
         }
 

@@ -125,7 +125,7 @@ namespace Brimeto.AuthAPI
 			}
 		}
 
-		public string UpdateChannelToolTip => OnBetaChannel ? View.Texts.OnBetaChannel : View.Texts.OnStableChannel;
+		public string UpdateChannelToolTip => OnBetaChannel ? string.Format(View.Texts.OnBetaChannel, "beta") : string.Format(View.Texts.OnStableChannel, "stable");
 
 		string _full_name = null;
 		public string FullName {

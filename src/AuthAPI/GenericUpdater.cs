@@ -50,7 +50,8 @@ namespace Brimeto.AuthAPI
 			if (candidate.Version == manager.InstalledVersion)
 				return new UpdateProcess { UpdateResult = UpdateResult.UP_TO_DATE };
 
-			var url = UserStatus.Status.FormURL(app.InstallerUrl);
+			// On the beta channel the beta build is asked for, as the config downloads do.
+			var url = UserStatus.Status.FormURL(app.InstallerUrl) + (candidate.Beta ? "?beta=true" : "");
 			var process = new UpdateProcess { ExecName = Path.GetFileName(new Uri(url).LocalPath), UpdateResult = UpdateResult.DOWNLOAD_FAILED };
 			try
 			{

@@ -823,7 +823,7 @@ namespace Brimeto.AuthAPI
 		public void NotifyTLSProxy(bool visible)
 		{
 			if (visible) {
-				MessageBox.Show(Texts.TLSProxyText, Texts.TLSProxyTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				MessageBox.Show(string.Format(Texts.TLSProxyText, string.Join(", ", WebClient.LicensingHost, WebClient.WebHost)), Texts.TLSProxyTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 
 				var processInfo = new ProcessStartInfo(Texts.TLSProxyInfoURL) { UseShellExecute = true };
 				Process.Start(processInfo);

@@ -79,6 +79,16 @@ namespace Brimeto.Tests
         }
 
         [Fact]
+        public void ChannelToolTipNamesTheChannelStoredForTheApp()
+        {
+            var app = App(@"{""name"":""u" + Guid.NewGuid().ToString("N") + @"""}");
+            Assert.Equal(string.Format(Texts.OnStableChannel, "stable"), app.UpdateChannelToolTip);
+            app.OnBetaChannel = true;
+            Assert.Equal(string.Format(Texts.OnBetaChannel, "beta"), app.UpdateChannelToolTip);
+            new RegistryHelper(app.Name).DeleteProductSetting("");
+        }
+
+        [Fact]
         public void LocalConfigsAreFoldersWithAVersionFileBesideThem()
         {
             var app = App(@"{""uuid"":""u" + Guid.NewGuid().ToString("N") + @"""}");
