@@ -2,6 +2,9 @@ using System;
 using Brimeto.Utils;
 using Xunit;
 
+// The tests share Mono's registry emulation, which is not safe when test classes write it at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brimeto.Tests
 {
     // Mono's registry keeps key names in lower case, so the names here are lower case.
