@@ -377,6 +377,9 @@ namespace Brimeto.AuthAPI
                 // Skips the registry write when the value is unchanged.
                 if (InstalledVersion == value) return;
                 Settings.SetProductSetting("InstalledVersion", value);
+                // A legacy entry would still be read first, so it goes once the version is written.
+                var legacy_settings = new RegistryHelper("NORRALIN" + Name);
+                if (legacy_settings.GetProductSetting("InstalledVersion") != null) legacy_settings.SetProductSetting("InstalledVersion", null);
             }
         }
         public async Task<CandidateVersion> LatestVersion()

@@ -627,21 +627,28 @@ namespace Brimeto.AuthAPI
 			using (WebClient wc = new WebClient())
 			{
 				var configUrl = this.GetConfigURL(name);
-				// GetTempFileName creates the file on disk. It is not deleted here once extraction
-				// is done.
+				// GetTempFileName creates the file on disk; it is deleted once extraction is done or
+				// has failed.
 				var tempDownloadPath = Path.GetTempFileName();
-				await wc.DownloadFileTaskAsync(configUrl, tempDownloadPath);
-				string destinationFolder = this.SpecificAppConfigFolder(name);
-				if (Directory.Exists(destinationFolder))
-					Directory.Delete(destinationFolder, recursive: true);
-				if (File.Exists(destinationFolder))
-					File.Delete(destinationFolder);
-				Directory.CreateDirectory(destinationFolder);
-				ZipFile.ExtractToDirectory(tempDownloadPath, destinationFolder);
-				// The version file is written last. If the download or extraction fails, no
-				// version file exists, so ReadLocalConfigs skips the folder and the next sync
-				// downloads it again.
-				File.WriteAllText(this.SpecificAppConfigVersionFile(name), version);
+				try
+				{
+					await wc.DownloadFileTaskAsync(configUrl, tempDownloadPath);
+					string destinationFolder = this.SpecificAppConfigFolder(name);
+					if (Directory.Exists(destinationFolder))
+						Directory.Delete(destinationFolder, recursive: true);
+					if (File.Exists(destinationFolder))
+						File.Delete(destinationFolder);
+					Directory.CreateDirectory(destinationFolder);
+					ZipFile.ExtractToDirectory(tempDownloadPath, destinationFolder);
+					// The version file is written last. If the download or extraction fails, no
+					// version file exists, so ReadLocalConfigs skips the folder and the next sync
+					// downloads it again.
+					File.WriteAllText(this.SpecificAppConfigVersionFile(name), version);
+				}
+				finally
+				{
+					File.Delete(tempDownloadPath);
+				}
 			}
 
 		}

@@ -343,6 +343,7 @@ namespace Brimeto.AuthAPI
 				// Waits at most 2 seconds; null means another holder kept the lock, and "using" on
 				// null disposes nothing.
 				if (!mutex.WaitOne(2000)) {
+					mutex.Dispose();
 					return null;
 				}
 			} catch (AbandonedMutexException) {
@@ -424,9 +425,7 @@ namespace Brimeto.AuthAPI
 			if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(token))
 				return FormURL(absolute);
 
-			// next, email and token are appended without URL encoding, so values with "&" or "#"
-			// would break the query.
-			return LoginURL + "?next=" + absolute + "&email=" + email + "&token=" + token;
+			return LoginURL + "?next=" + Uri.EscapeDataString(absolute) + "&email=" + Uri.EscapeDataString(email) + "&token=" + Uri.EscapeDataString(token);
 		}
 
 		internal async Task<bool> UseTrialForApp(CMLApplication app)
@@ -590,8 +589,9 @@ namespace Brimeto.AuthAPI
 			});
 
 			SignOutCommand = new SimpleRelayCommand(async o => {
-				using (GetGlobalCookieLock()) {
+				using (var cookieLock = GetGlobalCookieLock()) {
 					Cookie = null;
+					cookieLock?.ReleaseMutex();
 				}
 				await Update();
 			});

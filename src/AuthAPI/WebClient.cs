@@ -35,6 +35,9 @@ namespace Brimeto.AuthAPI
                     mutex = null;
                     if (!string.IsNullOrWhiteSpace(_cookie))
                         UserStatus.Cookie = _cookie;
+                    // Released so that other processes can take the lock; a client disposed on
+                    // another thread than the one that took it cannot release it.
+                    try { m.ReleaseMutex(); } catch (ApplicationException) { }
                     m.Dispose();
                 }
             }
@@ -136,9 +139,9 @@ namespace Brimeto.AuthAPI
             return res;
         }
 
-        public static readonly string LicensingHost = "apps.brimeto.example";
-        public static readonly string WebHost = "brimeto.example";
-        public static readonly string BadHost = "sha512.badssl.com";
+        public const string LicensingHost = "apps.brimeto.example";
+        public const string WebHost = "brimeto.example";
+        public const string BadHost = "sha512.badssl.com";
 
         private static bool CookieDomain(string domain)
         {

@@ -34,10 +34,13 @@ namespace Brimeto.AuthAPI
                         {
                             continue;
                         }
+                        k2.Close();
                         var versionTuple = new Tuple<string, string, string>(k0name, k1name, string.Format("{0}/{1}/{2}", zwcadkey, k0name, k1name));
                         versions.Add(versionTuple);
                     }
+                    k1.Close();
                 }
+                k0.Close();
             }
             return versions;
         }
@@ -64,12 +67,14 @@ namespace Brimeto.AuthAPI
                     var loaderPath = Path.Combine(bundleDir, "Contents", "Windows", string.Format("zwcad{0}", zwcad.Item1), dllName);
                     if (!File.Exists(loaderPath))
                     {
+                        cmdKey.Close();
                         continue;
                     }
                     cmdKey.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
                     cmdKey.SetValue("MANAGED", 1, RegistryValueKind.DWord);
                     cmdKey.SetValue("DESCRIPTION", helpString, RegistryValueKind.String);
                     cmdKey.SetValue("LOADER", loaderPath, RegistryValueKind.String);
+                    cmdKey.Close();
                 }
             }
         }

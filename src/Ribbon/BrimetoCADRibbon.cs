@@ -117,6 +117,7 @@ namespace Brimeto.Ribbon
                 // A profile key without IsPureAcadProfile counts as pure, because the default is
                 // "1".
                 var pureAcad = key.GetValue("IsPureAcadProfile", "1").ToString().Trim();
+                key.Close();
                 return pureAcad == "1";
             }
             else

@@ -71,10 +71,12 @@ namespace Brimeto.Utils
             // reported absent.
             var parent = GetRegistryKey(parentPath, writable: false);
             // return false if key does not exist
-            if (parent == null || !parent.GetSubKeyNames().Contains(name)) return false;
+            if (parent == null || !parent.GetSubKeyNames().Contains(name, StringComparer.OrdinalIgnoreCase)) { parent?.Close(); return false; }
+            parent.Close();
             parent = GetRegistryKey(parentPath, writable: true);
             // This removes the whole subtree, including every nested setting.
             parent.DeleteSubKeyTree(name, false);
+            parent.Close();
             return true;
         }
 
@@ -124,8 +126,8 @@ namespace Brimeto.Utils
                 {
                     // A read-only walk stops at the first missing segment and returns null rather
                     // than creating it.
-                    if (!writable) return null;
-                    else lastKey.CreateSubKey(node);
+                    if (!writable) { lastKey.Close(); return null; }
+                    else lastKey.CreateSubKey(node).Close();
                 }
                 var next = lastKey.OpenSubKey(node, writable: writable);
                 // Each intermediate key is closed once its child is open. The caller owns the

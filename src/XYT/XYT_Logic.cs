@@ -646,6 +646,7 @@ namespace Brimeto.XYT
                             Point3d.Origin);
                         cloneTb.TransformBy(restoreInMatrix.Inverse());
                         var extents = cloneTb.GeometricExtents;
+                        cloneTb.Dispose();
                         var cloneTableHeight = (extents.MaxPoint - extents.MinPoint).Y;
                         var moveVector = new Vector3d(0, -cloneTableHeight - TableInfo.TextHeight, 0)
                             .RotateBy(TableInfo.Rotation, Vector3d.ZAxis);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Brimeto.AuthAPI;
 using Brimeto.AuthAPI.View;
 using Brimeto.Utils;
@@ -86,6 +87,26 @@ namespace Brimeto.Tests
             app.OnBetaChannel = true;
             Assert.Equal(string.Format(Texts.OnBetaChannel, "beta"), app.UpdateChannelToolTip);
             new RegistryHelper(app.Name).DeleteProductSetting("");
+        }
+
+        [Fact]
+        public void InstalledVersionWrittenOverALegacyEntryIsReadBack()
+        {
+            var manager = new LeaseManager("u", "app" + Guid.NewGuid().ToString("N"));
+            var legacy = new RegistryHelper("NORRALIN" + manager.Name);
+            legacy.SetProductSetting("InstalledVersion", "1.0");
+            Assert.Equal("1.0", manager.InstalledVersion);
+            manager.InstalledVersion = "2.0";
+            Assert.Equal("2.0", manager.InstalledVersion);
+            legacy.DeleteProductSetting("");
+            manager.Settings.DeleteProductSetting("");
+        }
+
+        [Fact]
+        public void TlsPinningWatchesTheLicensingHost()
+        {
+            var watched = (string[])typeof(WebClient).GetField("WatchedDomains", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(new[] { WebClient.LicensingHost, WebClient.BadHost }, watched);
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace Brimeto.AuthAPI.View
 		/// </summary>
 		private void LoginFlowStep1Email_GotFocus(object sender, RoutedEventArgs e)
 		{
+			if (e.OriginalSource != this) return;
 			FocusManager.SetFocusedElement(FocusManager.GetFocusScope(this), this.LoginFlowStep1EmailTextBox);
 		}
 	}

@@ -33,12 +33,12 @@ namespace Brimeto.AuthAPI.View
 
         /// <summary>
         /// Runs when the window has closed: an exception report that has not reached Step3ThankYou
-        /// is sent anyway, while feedback is dropped. A finished send already left Status at
-        /// Step3ThankYou, so it is not repeated.
+        /// is sent anyway, while feedback is dropped. A send that is under way (Processing) or
+        /// finished (Step3ThankYou) is not repeated.
         /// </summary>
         internal void DialogClosing(object sender, EventArgs e)
         {
-            if (Status != ReportFlowState.Step3ThankYou && IsException)
+            if (Status != ReportFlowState.Step3ThankYou && Status != ReportFlowState.Processing && IsException)
             {
                 PerformSend(true);
             }
