@@ -1360,9 +1360,9 @@ namespace Brimeto.XYT
             {
                 var result = AT.GetEntities(acEditor, message, out var selectedIds);
                 if (!result) break;
-                // Objects are opened for write even though they are only read; non-matching types
-                // are dropped and an empty pick asks again.
-                curve = selectedIds.Select(id => acTrans.GetObject(id, OpenMode.ForWrite))
+                // Objects are only read, so curves on a locked layer can be picked too; non-matching
+                // types are dropped and an empty pick asks again.
+                curve = selectedIds.Select(id => acTrans.GetObject(id, OpenMode.ForRead))
                     .Where(obj => obj is T).Cast<T>().ToList();
                 if (curve.Count == 0)
                 {
