@@ -4,7 +4,7 @@
  */
 using System.ComponentModel;
 
-namespace XYT
+namespace Brimeto.AuthAPI.View
 {
     internal static class ChangedProperty
     {

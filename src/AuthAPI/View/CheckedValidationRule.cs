@@ -18,12 +18,12 @@ namespace Brimeto.AuthAPI.View
             var isChecked = false;
             // When the rule receives the binding expression itself, the current source value is
             // read by reflection from the property that the binding resolved to.
-            var vexpLINQ = value as BindingExpression;
-            if (vexpLINQ != null)
+            var bindingExpression = value as BindingExpression;
+            if (bindingExpression != null)
             {
                 //Get value from source property
-                var res = vexpLINQ.ResolvedSource;
-                var prop = vexpLINQ.ResolvedSourcePropertyName;
+                var res = bindingExpression.ResolvedSource;
+                var prop = bindingExpression.ResolvedSourcePropertyName;
                 if (res != null && prop != null)
                 {
                     var reflProp = res.GetType().GetProperty(prop);

@@ -30,10 +30,10 @@ namespace Brimeto.AuthAPI.View
         {
             if (DomainCache.ContainsKey(domain))
                 return DomainCache[domain];
-            string httpMXresponse = "https://dns.google.com/resolve?name=" + domain + "&type=MX";
+            string mxQueryUrl = "https://dns.google.com/resolve?name=" + domain + "&type=MX";
             using (var wc = new WebClient())
             {
-                var jsonStr = await wc.DownloadStringTaskAsync(httpMXresponse);
+                var jsonStr = await wc.DownloadStringTaskAsync(mxQueryUrl);
                 JObject res = JObject.Parse(jsonStr);
                 var mxStatus = (int)res.SelectToken("Status");
                 if (mxStatus == 0)

@@ -24,16 +24,16 @@ namespace Brimeto.AuthAPI.View
 
             // A Panel stays Collapsed unless the EqualityConverter reports that
             // Application.GUIStatus equals the panel's own Tag.
-            MultiBinding gUIStateStyleBinding = new MultiBinding() { Converter = new EqualityConverter() };
-            gUIStateStyleBinding.Bindings.Add(new Binding("Application.GUIStatus")
+            MultiBinding guiStatusMatchesTagBinding = new MultiBinding() { Converter = new EqualityConverter() };
+            guiStatusMatchesTagBinding.Bindings.Add(new Binding("Application.GUIStatus")
             {
                 Mode = BindingMode.OneWay,
                 UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
             });
-            gUIStateStyleBinding.Bindings.Add(new Binding("Tag") { RelativeSource = RelativeSource.Self });
-            var update_progressDataTrigger = new DataTrigger() { Value = true, Binding = gUIStateStyleBinding };
-            update_progressDataTrigger.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible)); ;
-            decoratorTextStyle.Triggers.Add(update_progressDataTrigger);
+            guiStatusMatchesTagBinding.Bindings.Add(new Binding("Tag") { RelativeSource = RelativeSource.Self });
+            var statusMatchTrigger = new DataTrigger() { Value = true, Binding = guiStatusMatchesTagBinding };
+            statusMatchTrigger.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible));
+            decoratorTextStyle.Triggers.Add(statusMatchTrigger);
 
             Resources.Add("GUIStateStyle", decoratorTextStyle);
 
@@ -49,7 +49,7 @@ namespace Brimeto.AuthAPI.View
         {
             e.Handled = true;
 
-            if (HelpButton.TryFindResource("HelpMenuResource") is System.Windows.Controls.ContextMenu buttonMenu)
+            if (HelpButton.TryFindResource("HelpMenuResource") is ContextMenu buttonMenu)
             {
                 // A context menu is not part of the button's visual tree and does not inherit its
                 // DataContext; copying it lets the menu's bindings see the button's data.

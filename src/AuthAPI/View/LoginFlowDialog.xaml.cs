@@ -3,12 +3,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Markup;
-using GARVANEX;
 
 namespace Brimeto.AuthAPI.View
 {
-	public partial class LoginFlowDialog : UserControl, IComponentConnector
+	public partial class LoginFlowDialog : UserControl
 	{
 		private LoginFlowModel Model
 		{
@@ -24,30 +22,30 @@ namespace Brimeto.AuthAPI.View
 			CMLResources.InitialiseResources(this.Resources);
 			// Each step panel starts collapsed and becomes visible only while Status equals the
 			// panel's Tag.
-			Style container_style = new Style(typeof(StackPanel));
-			container_style.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center));
-			container_style.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
-			container_style.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Collapsed));
-			MultiBinding multi_binding_1 = new MultiBinding();
-			multi_binding_1.Converter = new EqualityConverter();
-			multi_binding_1.Bindings.Add(new Binding("Status")
+			Style stepPanelStyle = new Style(typeof(StackPanel));
+			stepPanelStyle.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center));
+			stepPanelStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
+			stepPanelStyle.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Collapsed));
+			MultiBinding statusMatchesTagBinding = new MultiBinding();
+			statusMatchesTagBinding.Converter = new EqualityConverter();
+			statusMatchesTagBinding.Bindings.Add(new Binding("Status")
 			{
 				Mode = BindingMode.OneWay,
 				UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
 			});
-			multi_binding_1.Bindings.Add(new Binding("Tag")
+			statusMatchesTagBinding.Bindings.Add(new Binding("Tag")
 			{
 				RelativeSource = RelativeSource.Self
 			});
-			DataTrigger trigger_1 = new DataTrigger
+			DataTrigger statusMatchTrigger = new DataTrigger
 			{
 				Value = true,
-				Binding = multi_binding_1
+				Binding = statusMatchesTagBinding
 			};
-			trigger_1.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible));
-			container_style.Triggers.Add(trigger_1);
+			statusMatchTrigger.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible));
+			stepPanelStyle.Triggers.Add(statusMatchTrigger);
 			// Focus moves to the email step whenever it becomes visible.
-			DataTrigger trigger_2 = new DataTrigger
+			DataTrigger focusEmailStepTrigger = new DataTrigger
 			{
 				Value = true,
 				Binding = new Binding("IsVisible")
@@ -55,12 +53,12 @@ namespace Brimeto.AuthAPI.View
 					ElementName = "LoginFlowStep1Container"
 				}
 			};
-			trigger_2.Setters.Add(new Setter(FocusManager.FocusedElementProperty, new Binding
+			focusEmailStepTrigger.Setters.Add(new Setter(FocusManager.FocusedElementProperty, new Binding
 			{
 				ElementName = "LoginFlowStep1Container"
 			}));
-			container_style.Triggers.Add(trigger_2);
-			this.Resources.Add("LoginFlowStateStyle", container_style);
+			stepPanelStyle.Triggers.Add(focusEmailStepTrigger);
+			this.Resources.Add("LoginFlowStateStyle", stepPanelStyle);
 			// The style must be in Resources before InitializeComponent, because the XAML looks it
 			// up as a StaticResource.
 			this.InitializeComponent();

@@ -39,10 +39,9 @@ namespace Brimeto.AuthAPI.View
 		{
 			get
 			{
-				bool firstClick = this.FirstClick;
 				// Until the first click the button stays enabled so the user can press it once;
 				// after that both boxes must be ticked.
-				return firstClick || (this.ConsentSendData.GetValueOrDefault() && this.AcceptPrivacyPolicy.GetValueOrDefault());
+				return this.FirstClick || (this.ConsentSendData.GetValueOrDefault() && this.AcceptPrivacyPolicy.GetValueOrDefault());
 			}
 		}
 
@@ -80,11 +79,11 @@ namespace Brimeto.AuthAPI.View
 			{
 				if (this.ConsentSendData == null)
 				{
-					this.ConsentSendData = new bool?(false);
+					this.ConsentSendData = false;
 				}
 				if (this.AcceptPrivacyPolicy == null)
 				{
-					this.AcceptPrivacyPolicy = new bool?(false);
+					this.AcceptPrivacyPolicy = false;
 				}
 				this.IsEnabled = true;
 			}
@@ -96,7 +95,7 @@ namespace Brimeto.AuthAPI.View
 					{
 						// Index 1 is the part after the first '@'; an address without '@' would
 						// throw here and the catch leaves valid_email as the validator set it.
-						string domain = this.Email.Split(new char[] { '@' })[1].Trim();
+						string domain = this.Email.Split('@')[1].Trim();
 						valid_email = await GenericEmailAddressValidationRule.CheckMX(domain);
 						// The MX result is cached per domain, and raising Email afterwards makes
 						// bound validation re-run against the cache.

@@ -1,12 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
-using GARVANEX;
 
 namespace Brimeto.AuthAPI.View
 {
-	public partial class LoginFlowStep1Email : UserControl, IComponentConnector
+	public partial class LoginFlowStep1Email : UserControl
 	{
 		private LoginFlowModel Model
 		{

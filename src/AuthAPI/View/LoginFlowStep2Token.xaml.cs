@@ -1,11 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-using GARVANEX;
 
 namespace Brimeto.AuthAPI.View
 {
-	public partial class LoginFlowStep2Token : UserControl, IComponentConnector
+	public partial class LoginFlowStep2Token : UserControl
 	{
 		public LoginFlowStep2Token()
 		{

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Diagnostics;
-using XYT;
 
 namespace Brimeto.AuthAPI.View
 {

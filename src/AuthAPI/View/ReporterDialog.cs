@@ -25,10 +25,10 @@ namespace Brimeto.AuthAPI.View
         {
             CMLResources.InitialiseResources(Resources);
 
-            var decoratorTextStyle = new Style(typeof(StackPanel));
-            decoratorTextStyle.Setters.Add(new Setter(HorizontalAlignmentProperty, HorizontalAlignment.Center));
-            decoratorTextStyle.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
-            decoratorTextStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
+            var reportFlowStateStyle = new Style(typeof(StackPanel));
+            reportFlowStateStyle.Setters.Add(new Setter(HorizontalAlignmentProperty, HorizontalAlignment.Center));
+            reportFlowStateStyle.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
+            reportFlowStateStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
 
             // The EqualityConverter receives Status and the panel's own Tag; when it yields true
             // the trigger sets Visible, otherwise the Collapsed setter holds, so each step's panel
@@ -40,13 +40,13 @@ namespace Brimeto.AuthAPI.View
                 UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
             });
             reportFlowStateStyleBinding.Bindings.Add(new Binding("Tag") { RelativeSource = RelativeSource.Self });
-            var Step1GetEmailDataTrigger = new DataTrigger() { Binding = reportFlowStateStyleBinding, Value = true };
-            Step1GetEmailDataTrigger.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible)); ;
-            decoratorTextStyle.Triggers.Add(Step1GetEmailDataTrigger);
+            var statusMatchTrigger = new DataTrigger() { Binding = reportFlowStateStyleBinding, Value = true };
+            statusMatchTrigger.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible));
+            reportFlowStateStyle.Triggers.Add(statusMatchTrigger);
 
             // Added before InitializeComponent, so the key is present by the time the markup is
             // loaded.
-            Resources.Add("ReportFlowStateStyle", decoratorTextStyle);
+            Resources.Add("ReportFlowStateStyle", reportFlowStateStyle);
 
             InitializeComponent();
         }

@@ -1,11 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-using GARVANEX;
 
 namespace Brimeto.AuthAPI.View
 {
-	public partial class ReporterFlowStep1Email : UserControl, IComponentConnector
+	public partial class ReporterFlowStep1Email : UserControl
 	{
 		public ReporterFlowStep1Email()
 		{

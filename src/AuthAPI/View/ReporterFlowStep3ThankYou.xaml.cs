@@ -1,10 +1,8 @@
 using System.Windows.Controls;
-using System.Windows.Markup;
-using GARVANEX;
 
 namespace Brimeto.AuthAPI.View
 {
-	public partial class ReporterFlowStep3ThankYou : UserControl, IComponentConnector
+	public partial class ReporterFlowStep3ThankYou : UserControl
 	{
 		public ReporterFlowStep3ThankYou()
 		{

@@ -14,7 +14,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using XYT;
 
 namespace Brimeto.AuthAPI.View
 {
@@ -324,7 +323,7 @@ namespace Brimeto.AuthAPI.View
                 {
                     try
                     {
-                        HttpResponseMessage uploadResponse = await uploadClient.SendAsync(uploadMessage);
+                        await uploadClient.SendAsync(uploadMessage);
                     }
                     catch { }
                 }
@@ -345,10 +344,10 @@ namespace Brimeto.AuthAPI.View
         {
             StringBuilder report = new StringBuilder();
 
-            string s = string.IsNullOrWhiteSpace(Email) ? "AnonymousUser" : Email;
-            string m = string.IsNullOrWhiteSpace(UserMessage) ? string.Empty : UserMessage;
+            string author = string.IsNullOrWhiteSpace(Email) ? "AnonymousUser" : Email;
+            string message = string.IsNullOrWhiteSpace(UserMessage) ? string.Empty : UserMessage;
 
-            report.AppendLine("[User Explanation]").AppendLine().AppendLine($"{s} said").AppendLine(m).AppendLine()
+            report.AppendLine("[User Explanation]").AppendLine().AppendLine($"{author} said").AppendLine(message).AppendLine()
                 .AppendLine("------------------------------")
                 .AppendLine();
 
@@ -361,9 +360,8 @@ namespace Brimeto.AuthAPI.View
 
                 report.AppendLine().AppendLine("--------------------").AppendLine();
 
-                // The interpolation inserts the constant 1, so the heading always reads
-                // "[Exception Info 1]"; inner exceptions are listed inside this one entry.
-                report.AppendLine($"[Exception Info {1}]")
+                // There is one heading only; inner exceptions are listed inside this one entry.
+                report.AppendLine("[Exception Info 1]")
                     .AppendLine().AppendLine(ExceptionHierarchyToString(Exception));
 
                 report.AppendLine()
@@ -406,8 +404,7 @@ namespace Brimeto.AuthAPI.View
                 ex = ex.InnerException;
             }
 
-            var result = report.ToString();
-            return result.TrimEnd();
+            return report.ToString().TrimEnd();
         }
 
         #endregion Methods

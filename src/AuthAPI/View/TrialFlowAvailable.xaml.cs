@@ -1,10 +1,8 @@
 using System.Windows.Controls;
-using System.Windows.Markup;
-using GARVANEX;
 
 namespace Brimeto.AuthAPI.View
 {
-	public partial class TrialFlowAvailable : UserControl, IComponentConnector
+	public partial class TrialFlowAvailable : UserControl
 	{
 		public TrialFlowAvailable()
 		{

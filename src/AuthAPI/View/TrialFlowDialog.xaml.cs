@@ -21,10 +21,10 @@ namespace Brimeto.AuthAPI.View
             CMLResources.InitialiseResources(Resources);
             // Panels start collapsed, and the trigger below makes a panel visible only when the
             // match holds, so if no Tag equals Status nothing is shown.
-            var sp = new Style(typeof(StackPanel));
-            sp.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center));
-            sp.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
-            sp.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
+            var stepPanelStyle = new Style(typeof(StackPanel));
+            stepPanelStyle.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center));
+            stepPanelStyle.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
+            stepPanelStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
 
             //Bind Tag to Status for showing the correct widget
             var multiBinding = new MultiBinding
@@ -37,18 +37,18 @@ namespace Brimeto.AuthAPI.View
             multiBinding.Bindings.Add(new Binding("Tag") { RelativeSource = RelativeSource.Self });
             var trigger = new DataTrigger { Value = true, Binding = multiBinding };
             trigger.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible));
-            sp.Triggers.Add(trigger);
+            stepPanelStyle.Triggers.Add(trigger);
 
             //Set focus to container
-            var container = new DataTrigger { Value = true, Binding = new Binding("IsVisible") { ElementName = "TrialFlowStep1Container" } };
+            var focusAvailableStepTrigger = new DataTrigger { Value = true, Binding = new Binding("IsVisible") { ElementName = "TrialFlowStep1Container" } };
             // Whenever the element named TrialFlowStep1Container becomes visible, focus within its
             // scope moves to that element.
-            container.Setters.Add(new Setter(FocusManager.FocusedElementProperty, new Binding { ElementName = "TrialFlowStep1Container" }));
-            sp.Triggers.Add(container);
+            focusAvailableStepTrigger.Setters.Add(new Setter(FocusManager.FocusedElementProperty, new Binding { ElementName = "TrialFlowStep1Container" }));
+            stepPanelStyle.Triggers.Add(focusAvailableStepTrigger);
 
             // This is registered before InitializeComponent so that the key already exists when
             // the markup is parsed.
-            Resources.Add("LoginFlowStateStyle", sp);
+            Resources.Add("LoginFlowStateStyle", stepPanelStyle);
             // Every instance shares the static TrialFlowModel.Model, so one Status change drives
             // every dialog built this way.
             DataContext = TrialFlowModel.Model;
