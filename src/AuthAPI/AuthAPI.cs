@@ -135,11 +135,10 @@ namespace Brimeto.AuthAPI
                     Title = Texts.Docs,
                     Action = () =>
                     {
-                        var manager = this;
-                        var app = manager.Application;
+                        var app = Application;
                         // Relative docs path used unless the application supplies its own "docs"
                         // URL.
-                        var url = $"/{UserStatus.Status.APILangCode}/{manager.Name}/docs/";
+                        var url = $"/{UserStatus.Status.APILangCode}/{Name}/docs/";
                         if (app?.Urls != null && app.Urls.ContainsKey("docs")) url = app.Urls["docs"];
                         UserStatus.Status.OpenSSOUrlCommand.Execute(url);
                     },

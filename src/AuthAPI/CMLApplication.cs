@@ -603,9 +603,9 @@ namespace Brimeto.AuthAPI
 					string app_config_folder = this.SpecificAppConfigFolder(localConfig.Key);
 					if (Directory.Exists(app_config_folder))
 						Directory.Delete(app_config_folder, true);
-					string app_config_file = this.SpecificAppConfigVersionFile(localConfig.Key);
-					if (File.Exists(app_config_file))
-						File.Delete(app_config_file);
+					string app_config_version_file = this.SpecificAppConfigVersionFile(localConfig.Key);
+					if (File.Exists(app_config_version_file))
+						File.Delete(app_config_version_file);
 				}
 			}
 			// Which remote config need to be updated?
@@ -655,14 +655,14 @@ namespace Brimeto.AuthAPI
 
 		async Task<Dictionary<string, string>> GetAvailableConfigs()
 		{
-			Dictionary<string, string> d = new Dictionary<string, string>();
+			Dictionary<string, string> configs = new Dictionary<string, string>();
 			using (WebClient wc = new WebClient())
 			{
 				try
 				{
 					var resultStr = await wc.DownloadStringTaskAsync(this.ListConfigsURL());
-					var resultJO = Newtonsoft.Json.Linq.JObject.Parse(resultStr);
-					Newtonsoft.Json.Linq.JArray arr = (JArray)resultJO["configs"];
+					var resultJO = JObject.Parse(resultStr);
+					JArray arr = (JArray)resultJO["configs"];
 					foreach (JToken jt in arr)
 					{
 						var config = (JObject)jt;
@@ -671,7 +671,7 @@ namespace Brimeto.AuthAPI
 						// server-supplied names from reaching paths outside the config folder.
 						if (!IsPlainConfigName(configName))
 							continue;
-						d.Add(configName, (string)config["version"]);
+						configs.Add(configName, (string)config["version"]);
 					}
 
 				}
@@ -687,19 +687,19 @@ namespace Brimeto.AuthAPI
 						case HttpStatusCode.Unauthorized:
 						case HttpStatusCode.Forbidden:
 						case HttpStatusCode.NotFound:
-							d = new Dictionary<string, string>(); // No configs? Return empty config objects.
+							configs = new Dictionary<string, string>(); // No configs? Return empty config objects.
 							break;
 						default:
-							d = null;
+							configs = null;
 							break;
 					}
 				}
 				catch
 				{
-					d = null;
+					configs = null;
 				}
 			}
-			return d;
+			return configs;
 		}
 
 
@@ -713,17 +713,17 @@ namespace Brimeto.AuthAPI
 			foreach (string app_config_folder in Directory.GetDirectories(this.AppConfigFolder, "*", SearchOption.TopDirectoryOnly))
 			{
 				string name = Path.GetFileName(app_config_folder);
-				string app_config_file = this.SpecificAppConfigVersionFile(name);
-				if (File.Exists(app_config_file))
+				string app_config_version_file = this.SpecificAppConfigVersionFile(name);
+				if (File.Exists(app_config_version_file))
 				{
-					string version = File.ReadAllText(app_config_file);
+					string version = File.ReadAllText(app_config_version_file);
 					configs.Add(name, version);
 				}
 			}
 			return configs;
 		}
 
-		static string LocalConfigFolder => Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Brimeto", "Configs");
+		static string LocalConfigFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Brimeto", "Configs");
 
 		public string AppConfigFolder => Path.Combine(LocalConfigFolder, this.Uuid);
 		public string SpecificAppConfigFolder(string configName)

@@ -116,7 +116,7 @@ namespace Brimeto.AuthAPI
 		{
 			string ret = "";
 			try {
-				ret = System.Windows.Input.InputLanguageManager.Current.CurrentInputLanguage.TwoLetterISOLanguageName;
+				ret = InputLanguageManager.Current.CurrentInputLanguage.TwoLetterISOLanguageName;
 			} catch {
 				// ignore
 			}
@@ -124,7 +124,7 @@ namespace Brimeto.AuthAPI
 				return ret;
 			}
 
-			ret = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
+			ret = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
 			if (supportedLanguageCodes.Contains(ret)) {
 				return ret;
 			}

@@ -19,8 +19,8 @@ namespace Brimeto.AuthAPI
         public WebClient()
             : base()
         {
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += PinCA;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback += PinCA;
             mutex = UserStatus.GetGlobalCookieLock();
             _cookie = UserStatus.Cookie;
         }
@@ -28,7 +28,7 @@ namespace Brimeto.AuthAPI
         {
             if (disposing)
             {
-                System.Net.ServicePointManager.ServerCertificateValidationCallback -= PinCA;
+                ServicePointManager.ServerCertificateValidationCallback -= PinCA;
                 if (mutex != null)
                 {
                     Mutex m = mutex;
@@ -147,11 +147,11 @@ namespace Brimeto.AuthAPI
         {
             return
                 !string.IsNullOrWhiteSpace(domain) &&
-                (domain == "brimeto.example" || domain.EndsWith(".brimeto.example"));
+                (domain == WebHost || domain.EndsWith("." + WebHost));
         }
         private static void GotCookieFromResponse(WebResponse response)
         {
-            HttpWebResponse res = (HttpWebResponse)(response);
+            HttpWebResponse res = (HttpWebResponse)response;
             if (
                 CookieDomain(response.ResponseUri.Host) &&
                 (res.Headers[HttpResponseHeader.SetCookie] != null))

@@ -15,32 +15,32 @@ namespace Brimeto.AuthAPI
         {
             var versions = new List<Tuple<string, string, string>>();
             var zwcadkey = @"Software/ZWSOFT/ZWCAD";
-            var k0 = RegistryHelper.GetRegistryKey(zwcadkey, false);
-            if (k0 != null)
+            var zwcadRoot = RegistryHelper.GetRegistryKey(zwcadkey, false);
+            if (zwcadRoot != null)
             {
-                var k0names = k0.GetSubKeyNames();
-                foreach (var k0name in k0names)
+                var versionNames = zwcadRoot.GetSubKeyNames();
+                foreach (var versionName in versionNames)
                 {
-                    var k1 = k0.OpenSubKey(k0name);
-                    if (k1 == null)
+                    var versionKey = zwcadRoot.OpenSubKey(versionName);
+                    if (versionKey == null)
                     {
                         continue;
                     }
-                    var k1names = k1.GetSubKeyNames();
-                    foreach (var k1name in k1names)
+                    var localeNames = versionKey.GetSubKeyNames();
+                    foreach (var localeName in localeNames)
                     {
-                        var k2 = k1.OpenSubKey(k1name);
-                        if (k2 == null)
+                        var localeKey = versionKey.OpenSubKey(localeName);
+                        if (localeKey == null)
                         {
                             continue;
                         }
-                        k2.Close();
-                        var versionTuple = new Tuple<string, string, string>(k0name, k1name, string.Format("{0}/{1}/{2}", zwcadkey, k0name, k1name));
+                        localeKey.Close();
+                        var versionTuple = new Tuple<string, string, string>(versionName, localeName, string.Format("{0}/{1}/{2}", zwcadkey, versionName, localeName));
                         versions.Add(versionTuple);
                     }
-                    k1.Close();
+                    versionKey.Close();
                 }
-                k0.Close();
+                zwcadRoot.Close();
             }
             return versions;
         }
