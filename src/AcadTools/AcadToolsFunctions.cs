@@ -63,10 +63,10 @@ namespace AcadTools
         /// </summary>
         public bool GetInt(int i, out int v)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            if (V[i].TypeCode == (int)DxfCode.Int32)
+            TypedValue[] values = resultBuffer.AsArray();
+            if (values[i].TypeCode == (int)DxfCode.Int32)
             {
-                v = (int)V[i].Value;
+                v = (int)values[i].Value;
                 return true;
             }
             else
@@ -82,11 +82,11 @@ namespace AcadTools
         /// </summary>
         public bool GetBool(int i, out bool v)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            if (V[i].TypeCode == (int)DxfCode.Int32)
+            TypedValue[] values = resultBuffer.AsArray();
+            if (values[i].TypeCode == (int)DxfCode.Int32)
             {
-                int T = (int)V[i].Value;
-                if (T == 1) v = true;
+                int storedValue = (int)values[i].Value;
+                if (storedValue == 1) v = true;
                 else
                     v = false;
                 return true;
@@ -104,10 +104,10 @@ namespace AcadTools
         /// </summary>
         public bool GetLong(int i, out long v)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            if (V[i].TypeCode == (int)DxfCode.Int64)
+            TypedValue[] values = resultBuffer.AsArray();
+            if (values[i].TypeCode == (int)DxfCode.Int64)
             {
-                v = (long)V[i].Value;
+                v = (long)values[i].Value;
                 return true;
             }
             else
@@ -119,10 +119,10 @@ namespace AcadTools
         }
         public bool GetString(int i, out string v)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            if (V[i].TypeCode == (int)DxfCode.ExtendedDataAsciiString)
+            TypedValue[] values = resultBuffer.AsArray();
+            if (values[i].TypeCode == (int)DxfCode.ExtendedDataAsciiString)
             {
-                v = (string)V[i].Value;
+                v = (string)values[i].Value;
                 return true;
             }
             else
@@ -133,10 +133,10 @@ namespace AcadTools
         }
         public bool GetDouble(int i, out double v)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            if (V[i].TypeCode == (int)DxfCode.Real)
+            TypedValue[] values = resultBuffer.AsArray();
+            if (values[i].TypeCode == (int)DxfCode.Real)
             {
-                v = (double)V[i].Value;
+                v = (double)values[i].Value;
                 return true;
             }
             else
@@ -151,13 +151,13 @@ namespace AcadTools
         /// </summary>
         public bool GetHandle(int i, out Handle handle)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            if (V[i].TypeCode == (int)DxfCode.Int64)
+            TypedValue[] values = resultBuffer.AsArray();
+            if (values[i].TypeCode == (int)DxfCode.Int64)
             {
                 // Convert.ToInt64 accepts any boxed integral type, where a direct (long) unbox
                 // would throw if the stored value were a different integral type.
-                long c = Convert.ToInt64(V[i].Value);
-                handle = new Handle(c);
+                long handleValue = Convert.ToInt64(values[i].Value);
+                handle = new Handle(handleValue);
                 return true;
             }
             else
@@ -175,8 +175,8 @@ namespace AcadTools
         /// </summary>
         public int GetType(int i)
         {
-            TypedValue[] V = resultBuffer.AsArray();
-            return V[i].TypeCode;
+            TypedValue[] values = resultBuffer.AsArray();
+            return values[i].TypeCode;
 
         }
     }
@@ -210,13 +210,11 @@ namespace AcadTools
         /// </summary>
         public static bool GetInteger(Editor acEditor, string texto, out int valor, int defaultValue = 0)
         {
-            var PPR = new PromptIntegerOptions(texto);
-            PPR.DefaultValue = defaultValue;
-            PromptIntegerResult PPO = acEditor.GetInteger(PPR);
-            {
-                valor = PPO.Value;
-                return PPO.Status == PromptStatus.OK;
-            }
+            var PIO = new PromptIntegerOptions(texto);
+            PIO.DefaultValue = defaultValue;
+            PromptIntegerResult PIR = acEditor.GetInteger(PIO);
+            valor = PIR.Value;
+            return PIR.Status == PromptStatus.OK;
         }
 
         /// <summary>
@@ -225,13 +223,11 @@ namespace AcadTools
         /// </summary>
         public static bool GetPoint(Editor acEditor, string texto, out Point3d punto)
         {
-            var PPR = new PromptPointOptions(texto);
-            PPR.AllowNone = true;
-            PromptPointResult PPO = acEditor.GetPoint(PPR);
-            {
-                punto = PPO.Value;
-                return PPO.Status == PromptStatus.OK;
-            }
+            var PPO = new PromptPointOptions(texto);
+            PPO.AllowNone = true;
+            PromptPointResult PPR = acEditor.GetPoint(PPO);
+            punto = PPR.Value;
+            return PPR.Status == PromptStatus.OK;
         }
         /// <summary>
         /// Same as GetPoint above, but draws a dashed rubber-band line from puntoBase to the
@@ -239,25 +235,21 @@ namespace AcadTools
         /// </summary>
         public static bool GetPoint(Editor acEditor, string texto, out Point3d punto, Point3d puntoBase)
         {
-            var PPR = new PromptPointOptions(texto);
-            PPR.AllowNone = true;
-            PPR.BasePoint = puntoBase;
-            PPR.UseBasePoint = true;
-            PPR.UseDashedLine = true;
-            PromptPointResult PPO = acEditor.GetPoint(PPR);
-            {
-                punto = PPO.Value;
-                return PPO.Status == PromptStatus.OK;
-            }
+            var PPO = new PromptPointOptions(texto);
+            PPO.AllowNone = true;
+            PPO.BasePoint = puntoBase;
+            PPO.UseBasePoint = true;
+            PPO.UseDashedLine = true;
+            PromptPointResult PPR = acEditor.GetPoint(PPO);
+            punto = PPR.Value;
+            return PPR.Status == PromptStatus.OK;
         }
         public static bool GetEntity(Editor acEditor, string texto, out ObjectId entidad)
         {
             var POE = new PromptEntityOptions(texto);
             PromptEntityResult PER = acEditor.GetEntity(POE);
-            {
-                entidad = PER.ObjectId;
-                return PER.Status == PromptStatus.OK;
-            }
+            entidad = PER.ObjectId;
+            return PER.Status == PromptStatus.OK;
         }
         /// <summary>
         /// On cancel or empty selection entidades is an empty array, never null, so callers can
@@ -340,13 +332,13 @@ namespace AcadTools
         /// </summary>
         public static List<Entity> GetEntitiesFromIds(Transaction acTrans, ObjectId[] entidades)
         {
-            var entity = new List<Entity>();
+            var entities = new List<Entity>();
             foreach (var entId in entidades)
             {
                 var ent = (Entity)acTrans.GetObject(entId, OpenMode.ForRead);
-                entity.Add(ent);
+                entities.Add(ent);
             }
-            return entity;
+            return entities;
         }
         /// <summary>
         /// Throws if the handle does not exist in acDb; the id of an erased object is returned, with
@@ -389,7 +381,7 @@ namespace AcadTools
         /// </summary>
         public static Circle CreateCircle(Transaction acTrans, Point3d center, double radius, BlockTableRecord btr)
         {
-            var circle = new Circle(center, new Vector3d(0, 0, 1), radius);
+            var circle = new Circle(center, Vector3d.ZAxis, radius);
             btr.AppendEntity(circle);
             acTrans.AddNewlyCreatedDBObject(circle, true);
             return circle;
@@ -404,7 +396,7 @@ namespace AcadTools
                 acBlkTbl[BlockTableRecord.ModelSpace],
                 OpenMode.ForWrite))
             {
-                return AcadTools.AT.CreateCircle(acTrans, center, radius, acBlkTblRec);
+                return CreateCircle(acTrans, center, radius, acBlkTblRec);
             }
         }
 
