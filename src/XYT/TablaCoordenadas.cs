@@ -66,7 +66,6 @@ namespace Brimeto.XYT
             if (acDoc == null) return;
             if (ModelCache.ContainsKey(acDoc))
             {
-                var doc_manager = ModelCache[acDoc];
                 ModelCache.Remove(acDoc);
             }
         }

@@ -255,13 +255,11 @@ namespace Brimeto.XYT
 
         public bool ShowColumnType
         {
-            // The backing field name differs from the property, but the XML element is named after
-            // the property, ShowColumnType.
-            get => _mShowColumnTypeChanged;
+            get => _mShowColumnType;
             set
             {
-                if (_mShowColumnTypeChanged == value) return;
-                _mShowColumnTypeChanged = value;
+                if (_mShowColumnType == value) return;
+                _mShowColumnType = value;
                 OnPropertyChanged(nameof(ShowColumnType));
             }
         }
@@ -323,11 +321,11 @@ namespace Brimeto.XYT
 
         public short BackgroundColor
         {
-            get => _mBackgoundColor;
+            get => _mBackgroundColor;
             set
             {
-                if (_mBackgoundColor == value) return;
-                _mBackgoundColor = value;
+                if (_mBackgroundColor == value) return;
+                _mBackgroundColor = value;
                 OnPropertyChanged(nameof(BackgroundColor));
             }
         }
@@ -486,7 +484,7 @@ namespace Brimeto.XYT
         /// </summary>
         public void Clear()
         {
-            TableId = new ObjectId();
+            TableId = ObjectId.Null;
             Lines.Clear();
         }
 
@@ -513,7 +511,7 @@ namespace Brimeto.XYT
         /// </summary>
         public static TableInfo LoadState(string docPath)
         {
-            TableInfo o = new TableInfo();
+            TableInfo tableInfo = new TableInfo();
             if (File.Exists(GetStateFilePath(docPath)))
             {
                 using (XmlTextReader xtr = new XmlTextReader(GetStateFilePath(docPath)))
@@ -525,11 +523,11 @@ namespace Brimeto.XYT
                     // XmlSerializer builds the object through the parameterless constructor and
                     // then sets only the elements present. Settings missing from an older file
                     // keep their field defaults.
-                    o = (TableInfo)xmlSerializer.Deserialize(xtr);
+                    tableInfo = (TableInfo)xmlSerializer.Deserialize(xtr);
                     xtr.Close();
                 }
             }
-            return o;
+            return tableInfo;
         }
 
         /// <summary>
@@ -596,7 +594,7 @@ namespace Brimeto.XYT
         /// </summary>
         private Dimension _mDimension = Dimension.D2;
         private bool _mAvoidOverlaping = false;
-        private bool _mShowColumnTypeChanged = false;
+        private bool _mShowColumnType = false;
         private bool _mShowDots = true;
         private bool _mShowBackground = true;
         /// <summary>
@@ -606,7 +604,7 @@ namespace Brimeto.XYT
         private short _mTextColor = 7;
         private short _mLineColor = 1;
         private short _mContainerColor = 3;
-        private short _mBackgoundColor = 256;
+        private short _mBackgroundColor = 256;
         private short _mInteriorTableColor = 1;
         private short _mExteriorTableColor = 2;
         private short _mTableTextColor = 7;

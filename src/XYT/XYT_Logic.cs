@@ -388,10 +388,10 @@ namespace Brimeto.XYT
         {
             // All five entities of each line are opened before erasing; a dot or background left
             // unset (not shown) gives null and is skipped.
-            foreach (var line in linesToDelete.SelectMany(lineInfo => new DBObject[]
+            foreach (var entity in linesToDelete.SelectMany(lineInfo => new DBObject[]
             {lineInfo.GetLine(acTrans, true), lineInfo.GetBackground(acTrans, true), lineInfo.GetContainer(acTrans, true), lineInfo.GetDot(acTrans, true), lineInfo.GetText(acTrans, true)}))
             {
-                line?.Erase();
+                entity?.Erase();
             }
         }
 
@@ -705,7 +705,7 @@ namespace Brimeto.XYT
 
                 // Polyline vertices are added as points; entities other than lines and polylines
                 // are ignored.
-                if (!(ent is Polyline polyLine)) continue;
+                if (!(ent is Polyline)) continue;
                 points.AddRange(AT.GetPointsOfPolyline(acTrans, ent));
             }
 
@@ -727,9 +727,9 @@ namespace Brimeto.XYT
             {
                 ObjectId[] selectedEntities;
                 // Select the blocks directly by the user
-                var objectsToProcess = AT.GetEntities(acEditor, "\nSeleccione los bloques a numerar: ",
+                var entitiesSelected = AT.GetEntities(acEditor, "\nSeleccione los bloques a numerar: ",
                     out selectedEntities);
-                if (!objectsToProcess) return;
+                if (!entitiesSelected) return;
 
                 // Process the blocks selected by the user
                 var blockData = selectedEntities
@@ -761,10 +761,10 @@ namespace Brimeto.XYT
         private void LinkTableBlocksWithTable(Transaction acTrans)
         {
             var tb = (Table) acTrans.GetObject(TableInfo.TableId, OpenMode.ForRead);
-            var linkedBlocks = TableInfo.Lines.Where(li => li.BlockId != ObjectId.Null && !li.BlockId.IsErased);
-            foreach (var linkedBlock in linkedBlocks)
+            var linkedLines = TableInfo.Lines.Where(li => li.BlockId != ObjectId.Null && !li.BlockId.IsErased);
+            foreach (var linkedLine in linkedLines)
             {
-                var br = (BlockReference) acTrans.GetObject(linkedBlock.BlockId, OpenMode.ForWrite);
+                var br = (BlockReference) acTrans.GetObject(linkedLine.BlockId, OpenMode.ForWrite);
                 LinkBlockWithTable(acTrans, br);
             }
         }
@@ -782,7 +782,7 @@ namespace Brimeto.XYT
 
         /// <summary>
         ///     Inserts lines for every point text link, where a point is inserted and a text is linked to the point, the information
-        ///     of link is specified in the point list connectedBlocks
+        ///     of link is specified in the point list links
         /// </summary>
         /// <param name="acEditor"></param>
         /// <param name="acTrans"></param>
@@ -868,9 +868,9 @@ namespace Brimeto.XYT
                 ObjectId[] selectedEntities;
 
                 // Select the blocks directly by the user
-                var objectsToProcess = AT.GetEntities(acEditor, "\nSeleccione las entidades a numerar: ",
+                var entitiesSelected = AT.GetEntities(acEditor, "\nSeleccione las entidades a numerar: ",
                     out selectedEntities);
-                if (!objectsToProcess) return;
+                if (!entitiesSelected) return;
 
                 BlockReference br;
                 while (true)
@@ -1018,12 +1018,12 @@ namespace Brimeto.XYT
 
         private void RenumberPointsByCurve(Editor acEditor, Transaction acTrans)
         {
-            var firstTableSelected = SelectTable(acEditor, acTrans, "\nSeleccione tabla a la que reordenar puntos [anterior]:");
-            if (firstTableSelected == ObjectId.Null) return;
+            var selectedTableId = SelectTable(acEditor, acTrans, "\nSeleccione tabla a la que reordenar puntos [anterior]:");
+            if (selectedTableId == ObjectId.Null) return;
 
             try
             {
-                var result = AT.GetInteger(acEditor, $"\nIntroduzca primer número <{1}>:", out var newFirstNumber, 1);
+                var result = AT.GetInteger(acEditor, "\nIntroduzca primer número <1>:", out var newFirstNumber, 1);
                 if (!result) return;
                 Curve axis;
                 while (true)
@@ -1042,13 +1042,13 @@ namespace Brimeto.XYT
                     break;
                 }
 
-                var tb = (Table) acTrans.GetObject(firstTableSelected, OpenMode.ForWrite);
+                var tb = (Table) acTrans.GetObject(selectedTableId, OpenMode.ForWrite);
                 ReadTableInfo(acTrans, tb);
                 var ownRows =
                     GetTableRowsBySelection(acEditor, "\nSeleccione las líneas a renumerar:");
 
                 RenumberPointsByCurve(ownRows, newFirstNumber, axis);
-                GenerateTable(acTrans, firstTableSelected.Database, true);
+                GenerateTable(acTrans, selectedTableId.Database, true);
             }
             catch (Exception)
             {
@@ -1057,8 +1057,8 @@ namespace Brimeto.XYT
 
         private void RenumberPointsByAxis(Editor acEditor, Transaction acTrans)
         {
-            var firstTableSelected = SelectTable(acEditor, acTrans, "\nSeleccione tabla a la que reordenar puntos: [anterior]");
-            if (firstTableSelected == ObjectId.Null) return;
+            var selectedTableId = SelectTable(acEditor, acTrans, "\nSeleccione tabla a la que reordenar puntos: [anterior]");
+            if (selectedTableId == ObjectId.Null) return;
 
             try
             {
@@ -1077,13 +1077,13 @@ namespace Brimeto.XYT
                 p1 = p1.TransformBy(matrix);
                 p2 = p2.TransformBy(matrix);
 
-                var tb = (Table) acTrans.GetObject(firstTableSelected, OpenMode.ForWrite);
+                var tb = (Table) acTrans.GetObject(selectedTableId, OpenMode.ForWrite);
                 ReadTableInfo(acTrans, tb);
                 var ownRows = GetTableRowsBySelection(acEditor, "\nSeleccione las líneas a renumerar:");
 
                 RenumberPointsByAxis(ownRows, p1, p2, newFirstNumber);
                 
-                GenerateTable(acTrans, firstTableSelected.Database, true);
+                GenerateTable(acTrans, selectedTableId.Database, true);
             }
             catch (Exception)
             {
@@ -1093,31 +1093,31 @@ namespace Brimeto.XYT
         /// <summary>
         ///     Renumber a list of lines by an axis, the new ordered lines are placed in the first position of a table
         /// </summary>
-        /// <param name="tableLineInfos"></param>
+        /// <param name="selectedLines"></param>
         /// <param name="p1"></param>
         /// <param name="p2"></param>
         /// <param name="newFirstNumber"></param>
-        private void RenumberPointsByAxis(List<LineInfo> tableLineInfos, Point3d p1, Point3d p2, int newFirstNumber)
+        private void RenumberPointsByAxis(List<LineInfo> selectedLines, Point3d p1, Point3d p2, int newFirstNumber)
         {
             // The Xline runs through p1 toward p2, so ordering by distance along it sorts the rows
             // by their projection on that direction.
             var axis = new Xline {BasePoint = p1, UnitDir = p1.GetVectorTo(p2).GetNormal()};
-            RenumberPointsByCurve(tableLineInfos, newFirstNumber, axis);
+            RenumberPointsByCurve(selectedLines, newFirstNumber, axis);
         }
 
         /// <summary>
         ///     Renumber a list of lines by a curve, the new ordered lines are placed in the first position of a table
         /// </summary>
-        /// <param name="tableLineInfos"></param>
+        /// <param name="selectedLines"></param>
         /// <param name="newFirstNumber"></param>
         /// <param name="curve"></param>
-        private void RenumberPointsByCurve(List<LineInfo> tableLineInfos, int newFirstNumber, Curve curve)
+        private void RenumberPointsByCurve(List<LineInfo> selectedLines, int newFirstNumber, Curve curve)
         {
             var newNumber = newFirstNumber;
             // Each line is ordered by the curve length up to its nearest point, with the curve not
             // extended; points past either end cluster at the curve's ends.
             var newOrderedLineInfos =
-                tableLineInfos.OrderBy(li => curve.GetDistAtPoint(curve.GetClosestPointTo(li.Point, false)))
+                selectedLines.OrderBy(li => curve.GetDistAtPoint(curve.GetClosestPointTo(li.Point, false)))
                     .ToList();
 
             // Assign a new number to the selected lines
@@ -1125,16 +1125,16 @@ namespace Brimeto.XYT
                 li.Number = newNumber++;
 
             // Renumber the other lines that are not included in the selection
-            if (tableLineInfos.Count > 0)
+            if (selectedLines.Count > 0)
             {
                 // Unselected lines at or above the new first number are renumbered after the
                 // highest new number in list order; lines below the first number keep theirs, so
                 // duplicates are possible.
-                var maxLine = tableLineInfos.Max(li => li.Number);
+                var maxNumber = selectedLines.Max(li => li.Number);
                 foreach (var li in from li in TableInfo.Lines
-                    where !tableLineInfos.Contains(li) && !(li.Number < newFirstNumber)
+                    where !selectedLines.Contains(li) && !(li.Number < newFirstNumber)
                     select li)
-                    li.Number = ++maxLine;
+                    li.Number = ++maxNumber;
 
                 // The list is re-sorted because FillTable writes rows in list order.
                 TableInfo.Lines = TableInfo.Lines.OrderBy(li => li.Number).ToList();
@@ -1162,7 +1162,6 @@ namespace Brimeto.XYT
                 }
 
                 // Get the points
-                var linesTable = TableInfo.Lines.Select(li => li.LineId).ToList();
                 ObjectId[] lineIds;
                 if (!AT.GetEntities(acEditor, "\nSeleccione líneas a enlazar:", out lineIds)) return;
                 ObjectId[] blockIds;
@@ -1208,7 +1207,7 @@ namespace Brimeto.XYT
             };
 
             // Lengths of the lines
-            var headTailLenght =
+            var lineLengths =
                 lineInfos.ToDictionary(li => li, li => ((Line) acTrans.GetObject(li.LineId, OpenMode.ForRead)).Length);
 
             // Check how the lines and blocks are initially related
@@ -1226,7 +1225,7 @@ namespace Brimeto.XYT
                     if (liCandidate != li) continue;
 
                     // Link the lines and the blocks
-                    if (li.Point.DistanceTo(brCandidate.Position) <= headTailLenght[liCandidate])
+                    if (li.Point.DistanceTo(brCandidate.Position) <= lineLengths[liCandidate])
                         LinkLineWithBlock(liCandidate, brCandidate);
                     lineInfos.Remove(liCandidate);
                     brs.Remove(brCandidate);
@@ -1285,10 +1284,10 @@ namespace Brimeto.XYT
                 var inserted = false;
                 try
                 {
-                    var curves3d = SelectPolylines<Curve>(acEditor, acTrans, "Seleccione cruvas 3D a considerar: ");
+                    var curves3d = SelectCurves<Curve>(acEditor, acTrans, "Seleccione cruvas 3D a considerar: ");
                     if (curves3d.Count > 0)
                     {
-                        var polylines2d = SelectPolylines<Polyline>(acEditor, acTrans, "Seleccione cruvas 2D a considerar: ");
+                        var polylines2d = SelectCurves<Polyline>(acEditor, acTrans, "Seleccione cruvas 2D a considerar: ");
                         if (polylines2d.Count > 0)
                         {
                             var links = GetPoints3DToNumber(curves3d, polylines2d);
@@ -1353,18 +1352,18 @@ namespace Brimeto.XYT
             return allPointsOfLines3d;
         }
 
-        private List<T> SelectPolylines<T>(Editor acEditor, Transaction acTrans, string message)
+        private List<T> SelectCurves<T>(Editor acEditor, Transaction acTrans, string message)
         {
-            var curve = new List<T>();
+            var curves = new List<T>();
             while (true)
             {
                 var result = AT.GetEntities(acEditor, message, out var selectedIds);
                 if (!result) break;
                 // Objects are only read, so curves on a locked layer can be picked too; non-matching
                 // types are dropped and an empty pick asks again.
-                curve = selectedIds.Select(id => acTrans.GetObject(id, OpenMode.ForRead))
+                curves = selectedIds.Select(id => acTrans.GetObject(id, OpenMode.ForRead))
                     .Where(obj => obj is T).Cast<T>().ToList();
-                if (curve.Count == 0)
+                if (curves.Count == 0)
                 {
                     MessageBox.Show("Seleccione almenos una curva.");
                     continue;
@@ -1373,7 +1372,7 @@ namespace Brimeto.XYT
                 break;
             }
 
-            return curve;
+            return curves;
         }
 
         private Curve PlotGeometricShape(Transaction acTrans, Database acDb, LineInfo newLine, List<Curve> textContainers)
@@ -1397,10 +1396,10 @@ namespace Brimeto.XYT
             var pntEnd = newLine.TextPoint;
 
             // Create the main line
-            var line1 = new Line(pntStr, pntEnd) {Layer = TableInfo.LinesLayer, ColorIndex = (int) TableInfo.LineColor};
-            AT.AddEntityToDB(acTrans, acDb, line1);
-            newLine.LineId = line1.Id;
-            return line1;
+            var line = new Line(pntStr, pntEnd) {Layer = TableInfo.LinesLayer, ColorIndex = TableInfo.LineColor};
+            AT.AddEntityToDB(acTrans, acDb, line);
+            newLine.LineId = line.Id;
+            return line;
         }
 
         private void PlotDot(Transaction acTrans, Database acDb, LineInfo newLine)
@@ -1428,7 +1427,7 @@ namespace Brimeto.XYT
             var backgroundHatch = PlotBackground(acTrans, acDb, container);
 
             // Adjust the rectangle's properties
-            container.ColorIndex = (int) TableInfo.ContainerColor;
+            container.ColorIndex = TableInfo.ContainerColor;
 
             // Set rectangle's layer
             if (!AT.LayerExists(acTrans, acDb, TableInfo.ContainerLayer))
@@ -1467,7 +1466,7 @@ namespace Brimeto.XYT
             // A leader pointing straight up or down in Z has no XY direction, so the circle is
             // placed along +X instead.
             labelDisplacement = labelDisplacement.Length < 1e-10
-                ? new Vector3d(1, 0, 0)
+                ? Vector3d.XAxis
                 : labelDisplacement.GetNormal();
             // The circle centre sits one radius beyond the text point, so the leader reaches its
             // edge.
@@ -1527,18 +1526,18 @@ namespace Brimeto.XYT
             }
 
             // Rotate the rectangle
-            container.TransformBy(Matrix3d.Rotation(angle, new Vector3d(0, 0, 1), new Point3d(0, 0, 0)));
+            container.TransformBy(Matrix3d.Rotation(angle, Vector3d.ZAxis, Point3d.Origin));
 
             // The ray starts at the origin with the box still centred there, so its hit on the box
             // edge is the offset from the box centre to that edge.
-            var line = new Ray();
+            var ray = new Ray();
             var dirText = p1.GetVectorTo(p2);
             dirText = dirText.ProjectTo(Vector3d.ZAxis, Vector3d.ZAxis);
-            line.UnitDir = dirText.GetNormal();
+            ray.UnitDir = dirText.GetNormal();
 
             // Adjust rectangle position if necessary
             var points = new Point3dCollection();
-            line.IntersectWith(container, Intersect.OnBothOperands, points, IntPtr.Zero, IntPtr.Zero);
+            ray.IntersectWith(container, Intersect.OnBothOperands, points, IntPtr.Zero, IntPtr.Zero);
             if (points.Count > 0)
             {
                 // Moving the box centre by that offset past p2 makes the leader meet the box edge
@@ -1597,8 +1596,7 @@ namespace Brimeto.XYT
 
             // A DBText that is not in the database is measured just for its extents and is never
             // added.
-            var size = text.GeometricExtents;
-            return size;
+            return text.GeometricExtents;
         }
 
         /// <summary>
@@ -1609,7 +1607,7 @@ namespace Brimeto.XYT
         /// <returns>Circle representing the container</returns>
         private Circle GetCircleContainer(double rad, Point3d p1)
         {
-            return new Circle(p1, new Vector3d(0, 0, 1), rad);
+            return new Circle(p1, Vector3d.ZAxis, rad);
         }
 
         /// <summary>
@@ -1621,7 +1619,7 @@ namespace Brimeto.XYT
         private void CreateCircleCad(Transaction acTrans, Database acDb, Circle cir)
         {
             // Adjust the circle's properties
-            cir.ColorIndex = (int) TableInfo.ContainerColor;
+            cir.ColorIndex = TableInfo.ContainerColor;
 
             // Set circle's layer
             if (!AT.LayerExists(acTrans, acDb, TableInfo.ContainerLayer))
@@ -1648,7 +1646,7 @@ namespace Brimeto.XYT
             text.SetDatabaseDefaults();
             text.TextString = num;
             // Adjust the text's properties
-            text.ColorIndex = (int) TableInfo.TextColor;
+            text.ColorIndex = TableInfo.TextColor;
             // Set text's layer
             if (!AT.LayerExists(acTrans, acDb, TableInfo.TextsLayer))
                 AT.CreateLayer(acTrans, acDb, TableInfo.TextsLayer);
@@ -1677,8 +1675,8 @@ namespace Brimeto.XYT
         private Hatch CreateDotCad(Transaction acTrans, Database acDb, Point3d p1)
         {
             // Create a circular region
-            var dot = AT.CreateCircle(acTrans, acDb, p1, TableInfo.TextHeight / 4);
-            var curveIds = new ObjectIdCollection {dot.ObjectId};
+            var boundary = AT.CreateCircle(acTrans, acDb, p1, TableInfo.TextHeight / 4);
+            var curveIds = new ObjectIdCollection {boundary.ObjectId};
 
             var hatch = new Hatch();
             hatch.SetDatabaseDefaults();
@@ -1690,7 +1688,7 @@ namespace Brimeto.XYT
             hatch.EvaluateHatch(true);
 
             // Set the color of the dot
-            hatch.ColorIndex = (int) TableInfo.LineColor;
+            hatch.ColorIndex = TableInfo.LineColor;
             // Set the layer of the dot
             if (!AT.LayerExists(acTrans, acDb, TableInfo.PointsLayer))
                 AT.CreateLayer(acTrans, acDb, TableInfo.PointsLayer);
@@ -1698,7 +1696,7 @@ namespace Brimeto.XYT
 
             AT.AddEntityToDB(acTrans, acDb, hatch);
             // Erase the regions
-            dot.Erase();
+            boundary.Erase();
 
             return hatch;
         }
@@ -1723,7 +1721,7 @@ namespace Brimeto.XYT
 
             // Set hatch properties
             // Set the color of the hatch
-            hatch.ColorIndex = (int) TableInfo.BackgroundColor;
+            hatch.ColorIndex = TableInfo.BackgroundColor;
             // Set the layer of the text box
             if (!AT.LayerExists(acTrans, acDb, TableInfo.BackgroundLayer))
                 AT.CreateLayer(acTrans, acDb, TableInfo.BackgroundLayer);
@@ -1735,7 +1733,7 @@ namespace Brimeto.XYT
         }
 
         /// <summary>
-        ///     Reads the table writen in the *TableInfo XRECORD and puts it at the "TableInfo data"
+        ///     Reads the table writen in the TCOORD-* Xrecords and puts it at the TableInfo data
         /// </summary>
         /// <param name="acTrans"></param>
         /// <param name="table"></param>
@@ -1747,7 +1745,7 @@ namespace Brimeto.XYT
             TableInfo = new TableInfo();
             TableInfo.DeletedNumbers.Clear();
 
-            // ReadTableInfo the table properties
+            // Read the table properties
             if (!AT.GetXRecordAt(acTrans, table.Id, KeywordConfig, out var rbConfigData)) return;
             if (!AT.GetXRecordAt(acTrans, table.Id, KeywordLineList, out var rbLines)) return;
             if (!AT.GetXRecordAt(acTrans, table.Id, KeywordTextList, out var rbTexts)) return;
@@ -1756,7 +1754,7 @@ namespace Brimeto.XYT
             if (!AT.GetXRecordAt(acTrans, table.Id, KeywordRotationList, out var rbRotation)) return;
             // The background Xrecord is optional, so its absence only disables reading background
             // handles per row.
-            var backgoundList = AT.GetXRecordAt(acTrans, table.Id, KeywordBackGround, out var rbBackground);
+            var hasBackgroundList = AT.GetXRecordAt(acTrans, table.Id, KeywordBackGround, out var rbBackground);
 
             // Fill the Configuration part of the table data
             rbConfigData.GetInt(0, out var intData);
@@ -1795,9 +1793,9 @@ namespace Brimeto.XYT
             TableInfo.ShowDots = boolData;
 
             // Positions 17 to 20 may be absent from tables written with fewer config entries; a
-            // failed read leaves typeBackground false so per-row background handles are not
+            // failed read leaves hasBackgroundConfig false so per-row background handles are not
             // touched.
-            var typeBackground = true;
+            var hasBackgroundConfig = true;
             try
             {
                 rbConfigData.GetString(17, out stringData);
@@ -1811,7 +1809,7 @@ namespace Brimeto.XYT
             }
             catch
             {
-                typeBackground = false;
+                hasBackgroundConfig = false;
             }
 
             // Positions 21 to 24 are read separately so a table that has the background fields but
@@ -1889,7 +1887,7 @@ namespace Brimeto.XYT
                 TableInfo.TitleColumnType = "TYPE";
             }
 
-            // Fill the table TableInfo.Lines part of the table data
+            // Fill the TableInfo.Lines part of the table data
             // For every row in the table
             for (var rowPos = 2; rowPos < table.Rows.Count; rowPos++)
             {
@@ -1930,9 +1928,9 @@ namespace Brimeto.XYT
                     else
                         p.DotId = ObjectId.Null;
 
-                    if (typeBackground)
+                    if (hasBackgroundConfig)
                     {
-                        if (backgoundList && TableInfo.ShowBackground)
+                        if (hasBackgroundList && TableInfo.ShowBackground)
                         {
                             rbBackground.GetHandle(pos, out handle);
                             p.BackGroundId = AT.GetIdFromHandle(table.Id.Database, handle);
@@ -1969,7 +1967,7 @@ namespace Brimeto.XYT
         }
 
         /// <summary>
-        ///     Writes the table data in the *TableInfo XRECORD
+        ///     Writes the table data in the TCOORD-* Xrecords
         /// </summary>
         /// <param name="acTrans"></param>
         private void WriteTableInfo(Transaction acTrans)
@@ -2209,10 +2207,9 @@ namespace Brimeto.XYT
             try
             {
                 var br = (BlockReference) sender;
-                var ent = (Entity) sender;
-                using (var acTrans = ent.Database.TransactionManager.StartTransaction())
+                using (var acTrans = br.Database.TransactionManager.StartTransaction())
                 {
-                    var tb = GetTableFromEntity(acTrans, ent);
+                    var tb = GetTableFromEntity(acTrans, br);
                     if (tb != null)
                     {
                         var tableId = tb.Id;
@@ -2373,7 +2370,7 @@ namespace Brimeto.XYT
                     // Search the number of the erased number
                     if (TableInfo.Lines[j].Number == num + 1)
                     {
-                        // Decrease the number and the next ones of the TableInfoLines
+                        // Decrease the number and the next ones of the TableInfo.Lines
                         TableInfo.Lines[j].Number--;
                         var k = j + 1;
                         while (k < TableInfo.Lines.Count && TableInfo.Lines[k].Number == TableInfo.Lines[k - 1].Number + 2)
@@ -2551,17 +2548,17 @@ namespace Brimeto.XYT
             var interiorColor = GetColor(TableInfo.InteriorTableColor);
             var tableTextColor = GetColor(TableInfo.TableTextcolor);
             var titleTextColor = GetColor(TableInfo.TitleTextColor);
-            var dxt = TableInfo.TextHeight;
+            var textHeight = TableInfo.TextHeight;
 
             // Interior row borders use the interior colour; the header rows, the top of the first
             // data row and the bottom of the last row get the exterior colour so the block is
             // outlined.
             foreach (Cell cell in tb)
             {
-                tb.SetMargin(cell.Row, cell.Column, CellMargins.Right, dxt);
-                tb.SetMargin(cell.Row, cell.Column, CellMargins.Left, dxt);
-                tb.SetMargin(cell.Row, cell.Column, CellMargins.Top, dxt / 2);
-                tb.SetMargin(cell.Row, cell.Column, CellMargins.Bottom, dxt / 2);
+                tb.SetMargin(cell.Row, cell.Column, CellMargins.Right, textHeight);
+                tb.SetMargin(cell.Row, cell.Column, CellMargins.Left, textHeight);
+                tb.SetMargin(cell.Row, cell.Column, CellMargins.Top, textHeight / 2);
+                tb.SetMargin(cell.Row, cell.Column, CellMargins.Bottom, textHeight / 2);
 
                 cell.Borders.Bottom.Color = interiorColor;
                 cell.Borders.Top.Color = interiorColor;
@@ -2582,20 +2579,20 @@ namespace Brimeto.XYT
                 }
             }
 
-            foreach (Row row in tb.Rows) row.TextHeight = dxt;
+            foreach (Row row in tb.Rows) row.TextHeight = textHeight;
 
             // Widths scale with text height: 7 heights for the number and type columns and 11 for
             // each coordinate.
-            tb.Columns[0].Width = dxt * 7;
-            tb.Columns[1].Width = dxt * 11;
-            tb.Columns[2].Width = dxt * 11;
+            tb.Columns[0].Width = textHeight * 7;
+            tb.Columns[1].Width = textHeight * 11;
+            tb.Columns[2].Width = textHeight * 11;
             if (TableInfo.Dimension == Dimension.D3)
-                tb.Columns[3].Width = dxt * 11;
+                tb.Columns[3].Width = textHeight * 11;
             if (TableInfo.ShowColumnType)
             {
                 var indexTypeColumn = 3;
                 if (TableInfo.Dimension == Dimension.D3) indexTypeColumn++;
-                tb.Columns[indexTypeColumn].Width = dxt * 7;
+                tb.Columns[indexTypeColumn].Width = textHeight * 7;
             }
 
             tb.GenerateLayout();
@@ -2672,19 +2669,19 @@ namespace Brimeto.XYT
         }
 
         /// <summary>
-        /// Gets the index where the sufix will be added
+        /// Gets the index of the type column, or -1 when it is not shown
         /// </summary>
         /// <returns></returns>
         private int GetColumnTypeIndex()
         {
-            var sufIndex = -1;
+            var typeColumnIndex = -1;
             if (TableInfo.ShowColumnType)
             {
-                sufIndex = 3;
-                if (TableInfo.Dimension == Dimension.D3) sufIndex++;
+                typeColumnIndex = 3;
+                if (TableInfo.Dimension == Dimension.D3) typeColumnIndex++;
             }
 
-            return sufIndex;
+            return typeColumnIndex;
         }
 
         private void FillTable(Table tb)
@@ -2695,16 +2692,16 @@ namespace Brimeto.XYT
             {
                 var p = TableInfo.Lines[i];
 
-                var pntStr = p.Point.X.ToString(TableInfo.Format);
-                var pntEnd = p.Point.Y.ToString(TableInfo.Format);
+                var pntXStr = p.Point.X.ToString(TableInfo.Format);
+                var pntYStr = p.Point.Y.ToString(TableInfo.Format);
                 var pntZ = p.Point.Z;
                 // A Z close to zero is shown as " -- " rather than a number.
                 var pntZStr = Math.Abs(pntZ) < 1e-10 ? " -- " : pntZ.ToString(TableInfo.Format);
 
                 if (TableInfo.Inverted)
                 {
-                    pntStr = InvertirPuntoComa(pntStr);
-                    pntEnd = InvertirPuntoComa(pntEnd);
+                    pntXStr = InvertirPuntoComa(pntXStr);
+                    pntYStr = InvertirPuntoComa(pntYStr);
                     pntZStr = InvertirPuntoComa(pntZStr);
                 }
 
@@ -2714,8 +2711,8 @@ namespace Brimeto.XYT
                     tb.InsertRows(row, TableInfo.TextHeight, 1);
 
                 tb.Cells[row, 0].TextString = p.GetString();
-                tb.Cells[row, 1].TextString = pntStr;
-                tb.Cells[row, 2].TextString = pntEnd;
+                tb.Cells[row, 1].TextString = pntXStr;
+                tb.Cells[row, 2].TextString = pntYStr;
                 if (TableInfo.Dimension == Dimension.D3)
                     tb.Cells[row, 3].TextString = pntZStr;
                 if (TableInfo.ShowColumnType)
@@ -2865,26 +2862,26 @@ namespace Brimeto.XYT
         private static Table GetTableFromEntity(Transaction acTrans, Entity ent)
         {
             Table tb = null;
-            ResultBufferManager rbConfigData = null;
+            ResultBufferManager rbTableHandle = null;
 
             // Lines and label texts carry the table handle as entity data, block references as
             // block data; any other entity returns null.
             if (ent is Line || ent is DBText)
             {
-                if (!AT.GetXRecordAt(acTrans, ent.Id, KeywordEntityData, out rbConfigData))
+                if (!AT.GetXRecordAt(acTrans, ent.Id, KeywordEntityData, out rbTableHandle))
                     return null;
             }
             if (ent is BlockReference)
             {
-                if (!AT.GetXRecordAt(acTrans, ent.Id, KeywordBlockData, out rbConfigData))
+                if (!AT.GetXRecordAt(acTrans, ent.Id, KeywordBlockData, out rbTableHandle))
                     return null;
             }
 
             // Obtain the table from the stored handle
-            if (rbConfigData != null)
+            if (rbTableHandle != null)
             {
                 // Obtain the id from this entity
-                rbConfigData.GetHandle(0, out var handle);
+                rbTableHandle.GetHandle(0, out var handle);
                 // The handle is assumed to resolve to a Table; a different entity type throws
                 // here.
                 tb = (Table) AT.GetEntityFromHandle(acTrans, ent.Database, handle, true);
@@ -2901,10 +2898,10 @@ namespace Brimeto.XYT
         /// <returns></returns>
         private List<T> GetEntitiesOfType<T>(Editor acEditor, Transaction acTrans)
         {
-            ObjectId[] blocksIds;
-            AT.GetAllEntities(acEditor, out blocksIds);
-            var blocks = AT.GetEntitiesFromIds(acTrans, blocksIds);
-            return blocks.OfType<T>().ToList();
+            ObjectId[] entityIds;
+            AT.GetAllEntities(acEditor, out entityIds);
+            var entities = AT.GetEntitiesFromIds(acTrans, entityIds);
+            return entities.OfType<T>().ToList();
         }
 
         private static bool CurvesIntersect(Curve curve, Curve c)
