@@ -51,7 +51,7 @@ namespace Brimeto.Ribbon
         public static void Initialise()
         {
             // detect current locale for string translations
-            LocalisedTexts.Culture = System.Windows.Input.InputLanguageManager.Current.CurrentInputLanguage;
+            LocalisedTexts.Culture = InputLanguageManager.Current.CurrentInputLanguage;
 
             #region Add About panel
             // check if the 'About' panel exists...

@@ -52,7 +52,7 @@ namespace Brimeto.CommonTools.Certs
 		}
 
 		/// <summary>
-		/// get an x509.509 certificate, turn it into an instance and return it
+		/// get an X.509 certificate, turn it into an instance and return it
 		/// cert resource path is relative to our root namespace
 		/// </summary>
 		/// <param name="certResource"></param>
